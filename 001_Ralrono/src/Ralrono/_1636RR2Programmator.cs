@@ -1,0 +1,19 @@
+using System;
+
+namespace lib1636_series_usb_programmator
+{
+    public class _1636RR2Programmator : _1636RRxProgrammator
+    {
+        protected override void setCommand(Commands cmd)
+        {
+            Array.Clear(txBuf, 0, txBuf.Length);
+            txBuf[32] = (byte)cmdCounter;
+            txBuf[33] = (byte)(cmdCounter >> 8);
+            txBuf[34] = (byte)cmd;
+            txBuf[35] = (byte)0x01;
+            txBuf[40] = (byte)0;
+            txBuf[41] = (byte)6;
+            txBuf[43] = 0x12;
+        }
+    }
+}

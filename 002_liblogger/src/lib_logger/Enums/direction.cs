@@ -1,0 +1,8 @@
+namespace lib_logger
+{
+    public enum direction
+    {
+        input,
+        output
+    }
+}

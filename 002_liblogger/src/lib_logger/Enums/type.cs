@@ -1,0 +1,11 @@
+namespace lib_logger
+{
+    public enum type
+    {
+        inf,
+        err,
+        warn,
+        ok,
+        dbg
+    }
+}

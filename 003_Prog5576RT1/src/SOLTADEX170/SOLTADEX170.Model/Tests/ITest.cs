@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace ProgMemory.VELLARA.Model.Tests
+{
+    public interface ITest
+    {
+        Task<bool> RunToEnd();
+        void Break();
+    }
+}

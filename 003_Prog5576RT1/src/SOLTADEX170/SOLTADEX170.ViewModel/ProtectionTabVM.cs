@@ -1,0 +1,4 @@
+namespace ProgMemory.VELLARA.ViewModel
+{
+    public enum ProtectAction { Apply, Remove }
+}
