@@ -18,7 +18,8 @@ namespace Fenbevel
             IC_ERASE_START, IC_ERASE_FAIL, IC_ERASE_DONE,
             IC_READING_START, IC_READING_FAIL, IC_READING_DONE,
             IC_VERIFY_START, IC_VERIFY_FAIL, IC_VERIFY_DONE,
-            START_BREAK, BREAK_DONE
+            START_BREAK, BREAK_DONE,
+            ERR_1_BIT_ERASE_MEMORY, ERR_BYTE_RES, ERR_DFT0, ERR_HALT_PROC, ERR_NOT_WAIT_ERASE_FINISH, ERR_OPEN_FOR_BYTE_RES, ERR_WR_DENIED
         }
         private string[] Messages = {    "",
                                          "Ошибка чтения USB.",
@@ -45,7 +46,14 @@ namespace Fenbevel
                                          "Ошибка верификации.",
                                          "Верификация выполнена.",
                                          "Отмена действия...",
-                                         "Действие отменено."};
+                                         "Действие отменено.",
+                                         "Ошибка стирания: в памяти остались биты в 0.",
+                                         "Ошибка сброса байта.",
+                                         "Ошибка DFT0.",
+                                         "Процесс остановлен.",
+                                         "Не дождались окончания стирания.",
+                                         "Ошибка открытия доступа для сброса байта.",
+                                         "Запись запрещена."};
 
         public Codes Code;
         public byte byteParam;

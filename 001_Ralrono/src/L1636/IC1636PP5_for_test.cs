@@ -21,10 +21,10 @@ namespace lib1636_series_usb_programmator._1636RR5x
                     comm = IC1636PP5.Command.GetSerialized(0x60);
                     break;
                 case MemoryArea.SECTOR1:
-                    comm = IC1636PP5.Command.GetSerialized(0xD8, 0x000001);
+                    comm = IC1636PP5.Command.GetSerialized(0xD8, 0x000001u);
                     break;
                 case MemoryArea.SECTOR2:
-                    comm = IC1636PP5.Command.GetSerialized(0xD8, 0x010001);
+                    comm = IC1636PP5.Command.GetSerialized(0xD8, 0x010001u);
                     break;
                 default:
                     comm = IC1636PP5.Command.GetSerialized(0x60);
@@ -47,11 +47,11 @@ namespace lib1636_series_usb_programmator._1636RR5x
             {
                 return false;
             }
-            if (getStatusBit(data[data.Length - 1], StatusReg.Bit.RDY_BSY) != StatusReg.BitState.LO)
+            if (getStatusBit(data[data.Length - 1], StatusReg.Bit.RDY_BSY) != StatusReg.BitState.LOW)
             {
                 return false;
             }
-            if (getStatusBit(data[data.Length - 1], StatusReg.Bit.EPE) != StatusReg.BitState.LO)
+            if (getStatusBit(data[data.Length - 1], StatusReg.Bit.EPE) != StatusReg.BitState.LOW)
             {
                 return false;
             }

@@ -76,10 +76,12 @@ namespace lib1636_series_usb_programmator._1636RR5x
             return err;
         }
 
-        public void Open()
+        public void open()
         {
             Detect();
         }
+
+        public bool checkReplyIsOk() => checkDeviceReplyIsOK();
 
         public void close()
         {

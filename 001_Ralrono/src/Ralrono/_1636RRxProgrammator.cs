@@ -163,7 +163,7 @@ namespace lib1636_series_usb_programmator
             return new VerifyResult(err, rd);
         }
 
-        public void Open()
+        public void open()
         {
             sector.Detect();
         }

@@ -89,7 +89,7 @@ namespace Fenbevel
         }
 
         //проверка ответа программатора на посылку
-        private bool checkDeviceReplyIsOK()
+        protected bool checkDeviceReplyIsOK()
         {
             bool flag = true;
             Array.Clear(rxBuf, 0, rxBuf.Length);

@@ -4,7 +4,7 @@ namespace lib1636_series_usb_programmator
 {
     public interface I1636RRxProgrammator
     {
-        void Open();
+        void open();
 
         bool checkReplyIsOk();
 
