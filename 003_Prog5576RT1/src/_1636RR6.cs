@@ -7,7 +7,6 @@ using ProgMemory.ELLEZA.Model.Hardware;
 using System.Collections.Generic;
 using ProgMemory.WindowEngine;
 using Common.MVVM.ViewModels;
-using ProgMemory.WindowEngine.Windows;
 
 namespace ProgMemory.ELLEZA.Model.IC
 {
@@ -29,7 +28,6 @@ namespace ProgMemory.ELLEZA.Model.IC
 
         private bool running;
 
-        private IWindowService ws = WindowService.getInstance();
 
         public bool IsRunning
         {
@@ -201,7 +199,7 @@ namespace ProgMemory.ELLEZA.Model.IC
 
         }
 
-        protected byte[] readAll(IProgress<object> progress)
+        protected byte[] readAll(IProgress<object> progress = null)
         {
             byte[] data = new byte[0];
 
@@ -260,7 +258,7 @@ namespace ProgMemory.ELLEZA.Model.IC
             return data;
         }
 
-        public byte[] readPage(MemoryArea area, int page, IProgress<object> progress)
+        public byte[] readPage(MemoryArea area, int page, IProgress<object> progress = null)
         {
             byte[] data = new byte[0];
             if (!unprotectSector(area))
@@ -278,7 +276,7 @@ namespace ProgMemory.ELLEZA.Model.IC
             return data;
         }
 
-        protected void writeAll(byte[] all_data, IProgress<object> progress)
+        protected void writeAll(byte[] all_data, IProgress<object> progress = null)
         {
             int total_blocks = SECTORS_NUMBER * blocks_per_sector;
             int blocks = 0;
@@ -452,7 +450,7 @@ namespace ProgMemory.ELLEZA.Model.IC
             return errors;
         }
 
-        public async Task<byte[]> read(MemoryArea area, int page, IProgress<object> progress)
+        public async Task<byte[]> read(MemoryArea area, int page, IProgress<object> progress = null)
         {
             if (IsRunning)
                 throw new IsRunningException();

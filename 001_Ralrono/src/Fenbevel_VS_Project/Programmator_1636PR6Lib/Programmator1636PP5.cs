@@ -30,7 +30,7 @@ namespace Fenbevel
 
         private Ralrono.Sector sector;
         //sector buffers
-        byte[] rxBuf, txBuf;
+        protected byte[] rxBuf, txBuf;
         ushort cmdCounter;
         //USB programmator identifier
         private const string ID = "Fenbevel USB Programmator 1636RR*";
@@ -74,7 +74,7 @@ namespace Fenbevel
                 MessageEvent(param);
         }
 
-        private void setCommand(byte command)
+        protected virtual void setCommand(byte command)
         {
             //очищаем буфер от предыдущах данных
             Array.Clear(txBuf, 0, txBuf.Length);
@@ -220,7 +220,7 @@ namespace Fenbevel
             return false;
         }
 
-        private bool sendCommand(byte cmd)
+        protected bool sendCommand(byte cmd)
         {
             setCommand(cmd);
             if (!sector.WriteSector(txBuf))

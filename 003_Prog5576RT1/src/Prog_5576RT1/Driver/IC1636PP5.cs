@@ -122,7 +122,7 @@ namespace Fenbevel
             byte[] statreg_cmd = Command.GetSerialized(Command.CMD_READ_STATUS_REGISTER, 2);
             byte[] rxdata = new byte[] { };
             byte statreg = 0x00;
-            if (programmator.sendSPI(statreg_cmd, 0x00, out rxdata))
+            if (programmator.sendSPI(statreg_cmd, 0x00, ref rxdata))
             {
                 statreg = rxdata[rxdata.Length - 1];
                 SendDebugMessage(new DebugMessageParam(this.ToString(), String.Format("STATUS REGISTER={0}", Convert.ToString(statreg, 2).PadLeft(8, '0'))));
@@ -189,7 +189,7 @@ namespace Fenbevel
             foreach (byte[] b in unprotect_cmd_list)
             {
                 byte[] rxdata = new byte[] { };
-                if (!programmator.sendSPI(b, 0x00, out rxdata))
+                if (!programmator.sendSPI(b, 0x00, ref rxdata))
                 {
                     SendDebugMessage(new DebugMessageParam(this.ToString(), String.Format("unprotectSector {0} =FAIL", area.ToString())));
                     return false;
@@ -201,7 +201,7 @@ namespace Fenbevel
             {
                 case MemoryArea.ALL:
                     status_cmd = Command.GetSerialized(Command.CMD_READ_SECTOR_PROTECTION_REGISTER, 0x000001, new byte[] { 0x00, 0x00 });
-                    if (!programmator.sendSPI(status_cmd, 0x00, out rxdata_))
+                    if (!programmator.sendSPI(status_cmd, 0x00, ref rxdata_))
                     {
                         SendDebugMessage(new DebugMessageParam(this.ToString(), String.Format("unprotectSector {0} =FAIL", area.ToString())));
                         return false;
@@ -216,7 +216,7 @@ namespace Fenbevel
                     }
                     status_cmd = Command.GetSerialized(Command.CMD_READ_SECTOR_PROTECTION_REGISTER, 0x010001, new byte[] { 0x00, 0x00 });
                     rxdata_ = new byte[] { };
-                    if (!programmator.sendSPI(status_cmd, 0x00, out rxdata_))
+                    if (!programmator.sendSPI(status_cmd, 0x00, ref rxdata_))
                     {
                         SendDebugMessage(new DebugMessageParam(this.ToString(), String.Format("unprotectSector {0} =FAIL", area.ToString())));
                         return false;
@@ -233,7 +233,7 @@ namespace Fenbevel
                 case MemoryArea.SECTOR1:
                     status_cmd = Command.GetSerialized(Command.CMD_READ_SECTOR_PROTECTION_REGISTER, 0x000001, new byte[] { 0x00, 0x00 });
                     rxdata_ = new byte[] { };
-                    if (!programmator.sendSPI(status_cmd, 0x00, out rxdata_))
+                    if (!programmator.sendSPI(status_cmd, 0x00, ref rxdata_))
                     {
                         SendDebugMessage(new DebugMessageParam(this.ToString(), String.Format("unprotectSector {0} =FAIL", area.ToString())));
                         return false;
@@ -250,7 +250,7 @@ namespace Fenbevel
                 case MemoryArea.SECTOR2:
                     status_cmd = Command.GetSerialized(Command.CMD_READ_SECTOR_PROTECTION_REGISTER, 0x010001, new byte[] { 0x00, 0x00 });
                     rxdata_ = new byte[] { };
-                    if (!programmator.sendSPI(status_cmd, 0x00, out rxdata_))
+                    if (!programmator.sendSPI(status_cmd, 0x00, ref rxdata_))
                     {
                         SendDebugMessage(new DebugMessageParam(this.ToString(), String.Format("unprotectSector {0} =FAIL", area.ToString())));
                         return false;
@@ -277,7 +277,7 @@ namespace Fenbevel
             SendDebugMessage(new DebugMessageParam(this.ToString(), "writeEnable=?"));
             byte[] writeenable = Command.GetSerialized(Command.CMD_WRITE_ENABLE);
             byte[] rxdata = new byte[] { };
-            if (!programmator.sendSPI(writeenable, 0x00, out rxdata))
+            if (!programmator.sendSPI(writeenable, 0x00, ref rxdata))
             {
                 SendDebugMessage(new DebugMessageParam(this.ToString(), "writeEnable=FAIL"));
                 return false;
@@ -302,7 +302,7 @@ namespace Fenbevel
             SendDebugMessage(new DebugMessageParam(this.ToString(), "checkICid=?"));
             byte[] READ_ID_MANUFACTURER = Command.GetSerialized(Command.CMD_READ_ID_MANUFACTURER, 4);
             byte[] rxdata = new byte[] { };
-            if (!programmator.sendSPI(READ_ID_MANUFACTURER, 0x00, out rxdata))
+            if (!programmator.sendSPI(READ_ID_MANUFACTURER, 0x00, ref rxdata))
             {
                 SendDebugMessage(new DebugMessageParam(this.ToString(), "checkICid=FAIL"));
                 return false;
@@ -311,7 +311,7 @@ namespace Fenbevel
             {
                 if (rxdata[rxdata.Length - 1] != 0xC8 || rxdata[rxdata.Length - 2] != 0x01)
                 {
-                    makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Incorrect_ID_or_Manufacturer));
+                    makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_NOT_DETECTED));
                     SendDebugMessage(new DebugMessageParam(this.ToString(), "checkICid=Получен не верный ID или Manufacturer"));
                     return false;
                 }
@@ -328,7 +328,7 @@ namespace Fenbevel
         void writeICMemory(MemoryArea area, byte[] data)
         {
             SendDebugMessage(new DebugMessageParam(this.ToString(), "writeICMemory=?"));
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Write_Start));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_WRITTING_START));
             isRunningFlag = true;
             if (!programmator.Power_ON())
             {
@@ -447,14 +447,14 @@ namespace Fenbevel
                 return;
             }
             isRunningFlag = false;
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Write_Success));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_WRITTING_DONE));
             SendDebugMessage(new DebugMessageParam(this.ToString(), "writeICMemory=OK"));
         }
 
         void writeError()
         {
             SendDebugMessage(new DebugMessageParam(this.ToString(), "writeICMemory=FAIL"));
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Write_Fail));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_WRITTING_FAIL));
             isRunningFlag = false;
             programmator.Power_OFF();
         }
@@ -465,7 +465,7 @@ namespace Fenbevel
         void eraseICMemory(MemoryArea area)
         {
             SendDebugMessage(new DebugMessageParam(this.ToString(), "eraseICMemory=?"));
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Erase_Start));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_ERASE_START));
             isRunningFlag = true;
 
             if (!programmator.Power_ON())
@@ -523,7 +523,7 @@ namespace Fenbevel
                     eraseError();
                     return;
                 }
-                if (!programmator.sendSPI(erase_cmd, status_cmd, 0x64, out rxdata))
+                if (!programmator.sendSPI(erase_cmd, status_cmd, 0x64, ref rxdata))
                 {
                     eraseError();
                     return;
@@ -583,7 +583,7 @@ namespace Fenbevel
                 return;
             }
             isRunningFlag = false;
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Erase_Success));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_ERASE_DONE));
             SendDebugMessage(new DebugMessageParam(this.ToString(), "eraseICMemory=OK"));
 
         }
@@ -591,7 +591,7 @@ namespace Fenbevel
         void eraseError()
         {
             SendDebugMessage(new DebugMessageParam(this.ToString(), "eraseICMemory=FAIL"));
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Erase_Fail));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_ERASE_FAIL));
             isRunningFlag = false;
             programmator.Power_OFF();
         }
@@ -650,7 +650,7 @@ namespace Fenbevel
         void readICMemory(MemoryArea area)
         {
             SendDebugMessage(new DebugMessageParam(this.ToString(), "readICMemory=?"));
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Read_Start));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_READING_START));
             isRunningFlag = true;
             byte[] data = new byte[] { };
             if (!read(area, ref data))
@@ -671,7 +671,7 @@ namespace Fenbevel
                     return;
                 }
                 isRunningFlag = false;
-                makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Read_Success, data));
+                makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_READING_DONE, data));
                 SendDebugMessage(new DebugMessageParam(this.ToString(), "readICMemory=OK"));
             }
         }
@@ -679,7 +679,7 @@ namespace Fenbevel
         void readError()
         {
             SendDebugMessage(new DebugMessageParam(this.ToString(), "readICMemory=FAIL"));
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Read_Fail));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_READING_FAIL));
             isRunningFlag = false;
             programmator.Power_OFF();
         }
@@ -691,7 +691,7 @@ namespace Fenbevel
         void verifyICMemory(MemoryArea area, byte[] sampledata)
         {
             SendDebugMessage(new DebugMessageParam(this.ToString(), "verifyICMemory=?"));
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Verify_Start));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_VERIFY_START));
             isRunningFlag = true;
             int exp_sampledata_size = TOTAL_MEMORY_SIZE;
 
@@ -739,19 +739,19 @@ namespace Fenbevel
                 return;
             }
             isRunningFlag = false;
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Verify_Success, verifyerr));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_VERIFY_DONE, verifyerr));
             SendDebugMessage(new DebugMessageParam(this.ToString(), "verifyICMemory=OK"));
         }
         void verifyError()
         {
             SendDebugMessage(new DebugMessageParam(this.ToString(), "verifyICMemory=FAIL"));
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.Verify_Fail));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_VERIFY_FAIL));
             isRunningFlag = false;
             programmator.Power_OFF();
         }
         void breakAction()
         {
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.User_Break));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.BREAK_DONE));
             programmator.Power_OFF();
 
         }
@@ -817,7 +817,7 @@ namespace Fenbevel
         public void Stop()
         {
             isRunningFlag = false;
-            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.User_Stop));
+            makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.START_BREAK));
         }
     }
 }

@@ -50,19 +50,19 @@ namespace Common.MVVM.ViewModels
             Brush color = Brushes.Black;
             switch (type)
             {
-                case type.Debug:
+                case type.dbg:
                     color = Brushes.Gray;
                     break;
-                case type.Inform:
+                case type.ok:
                     color = Brushes.Green;
                     break;
-                case type.Static:
+                case type.inf:
                     color = Brushes.Black;
                     break;
-                case type.Warn:
+                case type.err:
                     color = Brushes.Red;
                     break;
-                case type.Wait:
+                case type.warn:
                     color = Brushes.DarkOrange;
                     break;
             }

@@ -32,13 +32,25 @@ namespace ProgMemory
             var debug = e.Args.Contains("-debug");
             var test = e.Args.Contains("-test");
 
-            if (test)
+            if (e.Args.Contains("-5576rt1"))
+            {
+                main = test ? new SOLDAREN.ViewModel.testVM() : new SOLDAREN.ViewModel.mainVM(debug);
+            }
+            else if (e.Args.Contains("-1636rr6"))
+            {
+                main = test ? new ELLEZA.ViewModel.icTestVM() : new ELLEZA.ViewModel.mainVM();
+            }
+            else if (e.Args.Contains("-1636rr4"))
+            {
+                main = new ProgrammatorTest.ViewModel.testVM();
+            }
+            else if (test)
             {
                 main = new programmatorTestVM();
             }
             else
             {
-                main = new mainVM(false);
+                main = new VELLARA.ViewModel.mainVM(debug);
             }
 
             ws.ShowWindow(main);

@@ -108,7 +108,7 @@ namespace ProgMemory.SOLDAREN.Model.IC
             var val = programmator.ReadTest(0x1FF);
             programmator.Power_OFF();
 
-            memSizeAfter = val[1] == 0xFF ? MemorySize._128K : MemorySize._768K;
+            memSizeAfter = val[1] == 0xFF ? MemorySize._1М : MemorySize._768K;
             return (res, memSizeAfter == MemorySize);
         }
         static int toTestAddr(int physicalAddr) => physicalAddr >> 7;

@@ -1,4 +1,4 @@
-using _1636RR6;
+using static ProgMemory.ELLEZA.Model.IC._1636RR6;
 using System.Threading.Tasks;
 
 namespace ProgMemory.ELLEZA.Model.IC.testing

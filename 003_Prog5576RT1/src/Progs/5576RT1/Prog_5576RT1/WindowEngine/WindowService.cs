@@ -64,7 +64,7 @@ namespace ProgMemory.WindowEngine
                     ((mainVM)viewModel).onDataRequest += WindowService_onDataRequest;
                     ((mainVM)viewModel).onBitessChanges += WindowService_onBitessChanges;
                 }
-                else if (viewModel is testVM)
+                else if (viewModel is SOLDAREN.ViewModel.testVM)
                 {
                     var view = new SOLDAREN.View.testWnd();
                     window = new Common.MVVM.Views.WindowContainerNoResize() { Content = view, Title = "Test 5576RT1" };
@@ -83,6 +83,28 @@ namespace ProgMemory.WindowEngine
                 {
                     var view = new VELLARA.View.programmatorTestView();
                     window = new Common.MVVM.Views.WindowContainerNoResize() { Content = view, Title = "Programmator NORRORIO2306FI Test" };
+                }
+                else if (viewModel is ELLEZA.ViewModel.mainVM)
+                {
+                    var view = new ELLEZA.View.mainWnd();
+                    window = new Common.MVVM.Views.WindowContainer() { Content = view, Title = "Prog 1636RR6" };
+                    wnd = view;
+                    mvm = (ELLEZA.ViewModel.mainVM)viewModel;
+                    ((ELLEZA.ViewModel.mainVM)viewModel).onUpdatePosition += WindowService_onUpdatePosition;
+                    ((ELLEZA.ViewModel.mainVM)viewModel).onDataRequest += WindowService_onDataRequest;
+                    ((ELLEZA.ViewModel.mainVM)viewModel).onBitessChanges += WindowService_onBitessChanges;
+                }
+                else if (viewModel is ELLEZA.ViewModel.icTestVM)
+                {
+                    window = new Common.MVVM.Views.WindowContainerNoResize() { Content = new ELLEZA.View.icTestWnd(), Title = "Test 1636RR6" };
+                }
+                else if (viewModel is ProgrammatorTest.ViewModel.testVM)
+                {
+                    window = new Common.MVVM.Views.WindowContainerNoResize() { Content = new ProgrammatorTest.View.testWnd(), Title = "Programmator 1636RR Test" };
+                }
+                else if (viewModel is picVM)
+                {
+                    window = new Common.MVVM.Views.WindowContainerNoResize() { Content = new ProgrammatorTest.View.picWnd(), Title = "Oscillogram" };
                 }
                 window.DataContext = viewModel;
                 viewModel.onClose = WindowService_onClose;

@@ -265,7 +265,7 @@ namespace ProgMemory.ProgrammatorTest.ViewModel
 
         private void Programmator_onError(object prg, object err)
         {
-            if((lib1636_series_usb_programmator.Errors)err == lib1636_series_usb_programmator.Errors.ERR_USB_WRITE_FAIL)
+            if((lib1636_series_usb_programmator.Errors)err == lib1636_series_usb_programmator.Errors.usb_write)
             {
                 Test6 = true;
                 programmator.onError -= Programmator_onError;

@@ -1,0 +1,7 @@
+namespace ProgMemory.Common.Files
+{
+    public interface IFileSaver
+    {
+        void Save(byte[] data);
+    }
+}
