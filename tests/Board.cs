@@ -22,7 +22,8 @@ namespace ProgMemory.Tests
         {
             Dir = Path.Combine(Path.GetTempPath(), "progmemory-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
-            foreach (var name in new[] { "FENBEVEL_DRIVE", "FENBEVEL_NO_3V3", "FENBEVEL_5576RT1", "FENBEVEL_PP5_STUCK",
+            Directory.SetCurrentDirectory(Dir);
+            foreach (var name in new[] { "FENBEVEL_DRIVE", "FENBEVEL_NO_3V3", "FENBEVEL_5576RT1", "FENBEVEL_PP5_STUCK", "FENBEVEL_EMPTY",
                                          "FT232H_ABSENT", "FT232H_NO_3V3", "FT232H_SHORT_5V" })
                 Set(name, null);
             Set("FENBEVEL_DIR", Dir);

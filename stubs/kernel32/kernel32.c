@@ -19,6 +19,7 @@
  *   FENBEVEL_NO_3V3  "1" = the board's 3.3 V supply is gone (reply bit 0 of 0x31 clear)
  *   FENBEVEL_5576RT1 "1M" = a 1 Mbit 5576RT1, else a 768 Kbit one
  *   FENBEVEL_PP5_STUCK  address of a 1636PP5 byte that no erase reaches (a worn cell)
+ *   FENBEVEL_EMPTY   "1" = no chip in the 1636PP5/1636RR6 socket: SPI reads FFh
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -242,7 +243,9 @@ static void command(const unsigned char *cmd)
             if ((c != 8 && d == 2) || len > SECTOR - 0x32) { bad = 1; break; }
             if (!*power) { err = 1; break; }
             memcpy(spi, cmd + 0x32, len);
-            if (d == 2) {
+            if (strcmp(setting("FENBEVEL_EMPTY", "0"), "1") == 0) {
+                memset(spi, 0xFF, len);
+            } else if (d == 2) {
                 int parts[3] = { cmd[0x26], cmd[0x27], cmd[0x28] }, at = 0;
                 for (int i = 0; i < 3; i++) if (parts[i]) { pp5_spi(spi + at, parts[i], &busy); at += parts[i]; }
             } else if (c == 8) {
