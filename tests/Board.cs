@@ -1,4 +1,6 @@
+using lib_logger;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using Xunit;
@@ -38,5 +40,22 @@ namespace ProgMemory.Tests
         }
 
         public static string File(string name) => Path.Combine(Dir, name);
+    }
+
+    // строки лога, как их получает принтер
+    public class LogPrinter : ILogPrinter
+    {
+        public List<(string text, direction dir, type type)> Lines = new List<(string, direction, type)>();
+        public void print(string text, direction dir, type type) { lock (Lines) Lines.Add((text, dir, type)); }
+        public void clear() => Lines.Clear();
+        public bool Has(type type, string text) { lock (Lines) return Lines.Exists(l => l.type == type && l.text.Contains(text)); }
+    }
+
+    // вызывает обработчик сразу, в потоке операции
+    public class SyncProgress<T> : IProgress<T>
+    {
+        readonly Action<T> action;
+        public SyncProgress(Action<T> action) { this.action = action; }
+        public void Report(T value) => action(value);
     }
 }

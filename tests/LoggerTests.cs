@@ -8,17 +8,10 @@ namespace ProgMemory.Tests
 {
     public class LoggerTests
     {
-        class Printer : ILogPrinter
-        {
-            public List<(string text, direction dir, type type)> Lines = new List<(string, direction, type)>();
-            public void print(string text, direction dir, type type) => Lines.Add((text, dir, type));
-            public void clear() => Lines.Clear();
-        }
-
         [Fact]
         public void Logger_passes_each_kind_to_the_printer_with_its_direction_and_type()
         {
-            var p = new Printer();
+            var p = new LogPrinter();
             var log = Logger.getInstance(p);
             log.showDbg = false;
             log.info("a"); log.infi("b"); log.err("c"); log.warn("d"); log.ok("e");
@@ -32,7 +25,7 @@ namespace ProgMemory.Tests
         [Fact]
         public void Logger_prints_debug_only_when_asked_and_arrays_only_with_showArr()
         {
-            var p = new Printer();
+            var p = new LogPrinter();
             var log = Logger.getInstance(p);
             log.showDbg = true; log.showArr = false;
             log.dbg("x");

@@ -200,12 +200,4 @@ namespace ProgMemory.Tests
             Assert.False(await new test3_ucc_check(device).RunToEnd());
         }
     }
-
-    // вызывает обработчик сразу, в потоке операции
-    class SyncProgress<T> : IProgress<T>
-    {
-        readonly Action<T> action;
-        public SyncProgress(Action<T> action) { this.action = action; }
-        public void Report(T value) => action(value);
-    }
 }

@@ -87,7 +87,7 @@ static void chip_read(const char *name, long size, int blank, long off, unsigned
     memset(buf, blank, len);
     if (off >= size) return;
     if (off + len > size) len = size - off;
-    FILE *f = chip_open(name, size, blank, 0);
+    FILE *f = chip_open(name, size, blank, strcmp(name, "5576rt1.bin") == 0); /* a blank 5576RT1 has its test rows */
     if (!f) return;
     fseek(f, off, SEEK_SET);
     if (fread(buf, 1, len, f) != (size_t)len) { /* a short file reads as blank */ }
