@@ -141,7 +141,7 @@ static void pp5_spi(unsigned char *p, int n, int *busy)
         break;
     case 0x3C: for (int i = 4; i < n; i++) p[i] = pp5_prot[sec] ? 0xFF : 0x00; break;
     case 0xD8: case 0x60:
-        pp5_epe = !pp5_wel || (p[0] == 0xD8 ? pp5_prot[sec] : (pp5_prot[0] || pp5_prot[1]));
+        pp5_epe = !pp5_wel || (p[0] == 0xD8 ? n < 4 || pp5_prot[sec] : (pp5_prot[0] || pp5_prot[1]));
         if (!pp5_epe) {
             if (p[0] == 0xD8) chip_write("1636pp5.bin", PP5_SIZE, 0xFF, sec * 0x10000L, NULL, 0x10000, 'e');
             else chip_write("1636pp5.bin", PP5_SIZE, 0xFF, 0, NULL, PP5_SIZE, 'e');

@@ -1,19 +1,12 @@
 using ProgMemory.Common.MVVM.Views;
-using System.Windows.Controls;
 
 namespace ProgMemory.VELLARA.View
 {
-    public partial class mainWnd : UserControl, IHexEditorView
+    public partial class mainWnd : HexEditorWnd
     {
         public mainWnd()
         {
             InitializeComponent();
         }
-
-        public byte[] getBytes() => hex.getBytes();
-
-        public void update(int position) => hex.update(position);
-
-        public void bitness(int b) => hex.bitness(b);
     }
 }
