@@ -23,8 +23,7 @@ namespace ProgMemory.Tests
         [Fact]
         public void Self_test_screen_runs_power_3v3_lost_nosafe_and_rr4_verify()
         {
-            var vm = new testVM();
-            vm.onUsbDeviceChanged();                     // плата подключена
+            var vm = new testVM();                       // плата уже подключена: экран открывает её сам
             Assert.True(vm.Test1);
             vm.test4_OK.Execute(null);                   // _3_3v_prgled_test_
             Assert.True(wait(() => vm.Test4));
@@ -48,7 +47,6 @@ namespace ProgMemory.Tests
         public async Task Self_tests_fail_with_a_good_supply_and_a_wrong_reference()
         {
             var vm = new testVM();
-            vm.onUsbDeviceChanged();
             bool test10done = false;
             vm.PropertyChanged += (s, e) => test10done |= e.PropertyName == nameof(vm.Test10);
             vm.test10_sub.Execute(null);                 // микросхема чистая, не эталон

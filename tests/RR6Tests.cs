@@ -118,18 +118,24 @@ namespace ProgMemory.Tests
         [Fact]
         public async Task A_second_operation_is_refused_while_running_and_stop_cancels()
         {
-            var read = ic.read(MemoryArea.ALL, PAGES_PER_SECTOR, new SyncProgress<object>(p => { if ((float)p > 10) ic.stop(); }));
-            await Assert.ThrowsAsync<IsRunningException>(() => ic.erase(MemoryArea.ALL, PAGES_PER_SECTOR, null));
+            Task second = null;
+            var read = ic.read(MemoryArea.ALL, PAGES_PER_SECTOR, new SyncProgress<object>(p =>
+            {
+                if ((float)p > 10 && second == null) { second = ic.erase(MemoryArea.ALL, PAGES_PER_SECTOR, null); ic.stop(); }
+            }));
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => read);
+            await Assert.ThrowsAsync<IsRunningException>(() => second);
             Assert.False(ic.IsRunning);
         }
 
         [Fact]
-        public async Task A_chip_with_a_wrong_id_is_not_read()
+        public async Task A_chip_with_a_wrong_id_is_not_read_and_not_verified()
         {
             Board.Set("FENBEVEL_EMPTY", "1");
             await Assert.ThrowsAsync<ReadException>(() => ic.read(MemoryArea.ALL, PAGES_PER_SECTOR, null));
             Assert.True(printer.Has(type.err, "Микросхема не определена"));
+            // проверка на чистоту ELLEZA: пустая панель не «чиста»
+            Assert.False(await ic.verify(MemoryArea.SA0, PAGES_PER_SECTOR, filled(0xFF), null, false));
         }
 
         // --- испытания с отключением питания, как их запускает icTestVM ---
@@ -153,14 +159,28 @@ namespace ProgMemory.Tests
         }
 
         [Fact]
-        public async Task Write_by_buff_poff_programs_buffers_down_from_the_top()
+        public async Task Write_by_buff_poff_programs_buffers_down_from_the_top_until_stop()
         {
             var t = testIc();
-            await t.write_by_buff_poff(0, null, 0, false, n => { if (n == 2) throw new Exception("стоп"); });
+            await t.write_by_buff_poff(0, null, 0, false, n => { if (n == 2) t.stop(); else if (n > 2) throw new Exception("не остановлен"); });
             var content = File.ReadAllBytes(chip);
             Assert.All(content[(SIZE - 512)..], b => Assert.Equal(0, b));
             Assert.All(content[..(SIZE - 512)], b => Assert.Equal(0xFF, b));
-            Assert.True(printer.Has(type.err, "стоп"));
+            Assert.False(printer.Has(type.err, "не остановлен"));
+            Assert.False(t.IsRunning);
+        }
+
+        [Fact]
+        public async Task Write_by_word_poff_programs_words_down_from_the_top_until_stop()
+        {
+            var t = testIc();
+            var pattern = new ushort[0x400000];      // как его задаёт icTestVM
+            uint top = (uint)pattern.Length - 1;
+            await t.write_by_word_poff(pattern, 0, 0, false, a => { if (a == top - 2) t.stop(); else if (a < top - 2) throw new Exception("не остановлен"); });
+            Assert.False(printer.Has(type.err, "не остановлен"));
+            Assert.False(t.IsRunning);
+            var content = File.ReadAllBytes(chip);
+            Assert.Contains(content, b => b != 0xFF);
         }
     }
 }

@@ -50,7 +50,10 @@ namespace ProgMemory.Tests
             Assert.Equal((false, false, false), ic.checkStatusBytes());
             Assert.Equal(new byte[98304], await ic.read());
             var d = data(98304, 1);
+            int bar = 0;                             // полоса SOLDAREN идёт за ic.Progress
+            ic.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(ic.Progress)) bar = ic.Progress; };
             await ic.write(d, 20, 18);
+            Assert.InRange(bar, 90, 100);
             Assert.Equal(d, await ic.read());
             Assert.Equal(d, await ic.verify());
             Assert.Equal((true, true, false), ic.checkStatusBytes());

@@ -678,6 +678,7 @@ namespace ProgMemory.ELLEZA.Model.IC
             }
             catch (Exception e)
             {
+                res = null;
                 progress?.Report(0f);
                 log?.err(e.Message);
             }

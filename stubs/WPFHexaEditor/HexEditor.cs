@@ -50,7 +50,11 @@ namespace WPFHexaEditor.Core
         /// <summary>Все байты с учётом правки</summary>
         public byte[] GetAllBytes() => (byte[])data.Clone();
 
-        public void SetPosition(long position) => Position = position;
+        public void SetPosition(long position)
+        {
+            Position = position;
+            goTo();     // и тогда, когда адрес тот же, а вид прокручен
+        }
 
         private void load()
         {

@@ -118,7 +118,7 @@ namespace ProgMemory.ELLEZA.Model.IC.testing
                                     saveDump("erase", 0, delay, pagenumber, dmp);
                                 }
 
-                                erasePage_pof((MemoryArea)s, j, delay);
+                                erasePage_pof((MemoryArea)s, j, d);
                                 if (!programmator.Power_ON()) { throw new EraseException(); }
                                 action?.Invoke(pagenumber);
                             }
@@ -278,6 +278,8 @@ namespace ProgMemory.ELLEZA.Model.IC.testing
 
                     for (addr = (uint)(pattern.Length - 1); addr < pattern.Length; addr--)
                     {
+                        cts.Token.ThrowIfCancellationRequested();
+
                         action?.Invoke(addr);
 
                         var readb = readWord(addr);
@@ -431,6 +433,8 @@ namespace ProgMemory.ELLEZA.Model.IC.testing
                     uint counter = 0;
                     for (uint addr = 4194176; addr <= 4194176; addr -= 128)
                     {
+                        cts.Token.ThrowIfCancellationRequested();
+
                         address = addr;
                         // Проверка перед записью
                         {

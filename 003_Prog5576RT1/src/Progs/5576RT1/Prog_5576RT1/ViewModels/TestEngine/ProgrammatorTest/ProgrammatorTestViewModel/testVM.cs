@@ -260,6 +260,7 @@ namespace ProgMemory.ProgrammatorTest.ViewModel
             t7 = new ProgrammatorTest.Model.Tests._3_3v_nosafe_test(programmator);
             t10 = new ProgrammatorTest.Model.Tests.rr4_verify_test(programmator);
 
+            onUsbDeviceChanged();
         }
 
 
