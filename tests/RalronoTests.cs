@@ -4,6 +4,7 @@ using lib1636_series_usb_programmator._1636RR5x;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
 
@@ -90,6 +91,46 @@ namespace ProgMemory.Tests
             Assert.False(pp5.ISpp52Programmator);
             Assert.False(pp5.Power_ON());
             Assert.Equal(new[] { MessageEventParams.Codes.PROGRAMMATOR_DISCONNECTED }, codes);
+        }
+
+        [DllImport("kernel32")] static extern bool GetProcessHandleCount(IntPtr process, out uint count);
+        static uint handles() { GetProcessHandleCount(new IntPtr(-1), out uint n); return n; }
+
+        [Fact]
+        public void Detection_keeps_only_the_board_handle_open()
+        {
+            uint before = handles();
+            var rr4 = new _1636RR4Programmator();
+            rr4.open();
+            rr4.open();                     // диск 0 - свой диск машины, без ID платы
+            Assert.Equal(before + 1, handles());
+            var pp5 = new Programmator1636PP5();
+            pp5.Detect();
+            pp5.Detect();
+            Assert.Equal(before + 2, handles());
+            Board.Set("FENBEVEL_DRIVE", "none");
+            rr4.open();
+            pp5.Detect();
+            Assert.Equal(before, handles());
+        }
+
+        [Fact]
+        public void A_sector_past_4_GiB_is_not_written_over_the_memory_window()
+        {
+            var rr4 = new _1636RR4Programmator();
+            rr4.open();
+            rr4.TogglePower(true, false);
+            rr4.EraseBlock(0);
+            rr4.OpenAccess(0);
+            rr4.WriteN512BytesToBlock(pattern(512, 1), 0x800000, 1);    // байт 4 ГиБ + 1 МиБ
+            Assert.All(rr4.ReadN512BytesFromBlock(0, 1), b => Assert.Equal(0xFF, b));
+
+            var rt1 = new ProgMemory.SOLDAREN.Model.Hardware.Programmator5576RT1(null);
+            rt1.Open();
+            rt1.Power_ON();
+            rt1.OpenAccessToMemory();
+            rt1.WriteMemory(pattern(512, 2), Programmator1636PP5.SECTOR1_512byte_ADDR + 0x800000, 1);
+            Assert.All(rt1.ReadMemory(Programmator1636PP5.SECTOR1_512byte_ADDR, 1), b => Assert.Equal(0, b));
         }
 
         // --- Fenbevel.IC1636PP5 over Programmator1636PP5 ---

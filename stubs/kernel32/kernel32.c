@@ -5,7 +5,9 @@
  * Sector classes run unchanged. It is not the real kernel32 and not the board's firmware:
  * it is written from what the drivers in 001_Ralrono and 003_Prog5576RT1 send and read.
  *
- * The board sits on \\.\PHYSICALDRIVE<FENBEVEL_DRIVE> (default 1); every other drive does not open.
+ * The board sits on \\.\PHYSICALDRIVE<FENBEVEL_DRIVE> (default 1); \\.\PHYSICALDRIVE0 is otherwise the
+ * machine's own disk (it opens, and reads zeros); every other drive does not open. GetProcessHandleCount
+ * counts the handles CreateFile has opened and CloseHandle has not closed.
  * Sector 7 (byte 0xE00) carries commands and replies, sectors from 0x800 are the memory window.
  * Byte 0x23 of a command names the driver's dialect, and so the chip that answers:
  *   1 - lib1636 RR2/RR4 driver: a 1636RR4, 16 blocks of 128 KiB          (file 1636rr4.bin)
@@ -29,6 +31,7 @@
 #define CMD_POS 0xE00
 #define WINDOW_POS (0x800 * SECTOR)
 #define BOARD ((void *)0x1636)
+#define DISK ((void *)0x2306)
 #define INVALID ((void *)(long)-1)
 
 #define PP5_SIZE 0x20000
@@ -41,6 +44,7 @@
 static const char ID[] = "Fenbevel USB Programmator 1636RR*";
 
 static unsigned long pos;
+static unsigned handles; /* open handles */
 static unsigned char reply[SECTOR];
 static int dialect;  /* dialect of the open window */
 static int window;   /* window number */
@@ -329,20 +333,24 @@ void *CreateFile(const char *name, unsigned access, unsigned share, unsigned sa,
 {
     char want[64];
     snprintf(want, sizeof want, "\\\\.\\PHYSICALDRIVE%s", setting("FENBEVEL_DRIVE", "1"));
-    return name && strcmp(name, want) == 0 ? BOARD : INVALID;
+    void *h = !name ? INVALID : strcmp(name, want) == 0 ? BOARD : strcmp(name, "\\\\.\\PHYSICALDRIVE0") == 0 ? DISK : INVALID;
+    if (h != INVALID) handles++;
+    return h;
 }
 
-int SetFilePointer(void *h, unsigned low, unsigned high, unsigned method)
+int SetFilePointer(void *h, unsigned low, unsigned *high, unsigned method)
 {
+    if (h == DISK) return 1;
     if (!is_board(h)) return 0;
-    pos = ((unsigned long)high << 32) | low;
+    pos = ((unsigned long)(high ? *high : 0) << 32) | low;
     return 1;
 }
 
 int ReadFile(void *h, void *buf, int n, int *done, int ov)
 {
-    if (!is_board(h) || n <= 0) return 0;
     unsigned char *b = buf;
+    if (h == DISK && n > 0) { memset(b, 0, n); if (done) *done = n; return 1; }
+    if (!is_board(h) || n <= 0) return 0;
     if (pos == CMD_POS) {
         memcpy(reply, ID, sizeof ID - 1);  /* the board's ID string answers detection */
         reply[0x31] = (unsigned char)((reply[0x31] & ~0x01) | (supply_ok() ? 0x01 : 0));
@@ -370,5 +378,13 @@ int WriteFile(void *h, const void *buf, int n, int *done, int ov)
 
 int CloseHandle(void *h)
 {
-    return is_board(h);
+    if ((h != BOARD && h != DISK) || handles == 0) return 0;
+    handles--;
+    return 1;
+}
+
+int GetProcessHandleCount(void *process, unsigned *count)
+{
+    *count = handles;
+    return 1;
 }

@@ -45,6 +45,9 @@ namespace lib1636_series_usb_programmator
           uint dwMoveMethod      // starting point
           );
 
+        [DllImport("kernel32", SetLastError = true)]
+        public static extern bool SetFilePointer(IntPtr hFile, uint lDistanceToMove, ref uint lpDistanceToMoveHigh, uint dwMoveMethod);
+
         public event Action<bool> DeviceDetected;
 
         [DllImport("kernel32.dll", SetLastError = true)]
@@ -102,13 +105,18 @@ namespace lib1636_series_usb_programmator
 
                 if (ok)
                 {
+                    if (IsConnected)
+                        CloseHandle(hDevice);
                     hDevice = h;
                     if(!IsConnected)
                         DeviceDetected(true);
                     IsConnected = true;
                     return true;                   
                 }
+                CloseHandle(h);
             }
+            if (IsConnected)
+                CloseHandle(hDevice);
             IsConnected = false;
             DeviceDetected(false);
             return false;
@@ -152,7 +160,8 @@ namespace lib1636_series_usb_programmator
         unsafe public bool ReadSectors(out byte[] outdata, uint startsectornumber, int numberofsectors)
         {
             outdata = new byte[numberofsectors * SECTOR_SIZE];
-            Sector.SetFilePointer(hDevice, startsectornumber * 512, 0, 0);
+            uint high = startsectornumber >> 23;
+            Sector.SetFilePointer(hDevice, startsectornumber * 512, ref high, 0);
 
             fixed (byte* ptr = &outdata[0])
             {
@@ -174,7 +183,8 @@ namespace lib1636_series_usb_programmator
             if (data.Length != SECTOR_SIZE * numberofsectors)
                 return false;
 
-            Sector.SetFilePointer(hDevice, startsectornumber * 512, 0, 0);
+            uint high = startsectornumber >> 23;
+            Sector.SetFilePointer(hDevice, startsectornumber * 512, ref high, 0);
 
             fixed (byte* ptr = data)
             {

@@ -49,6 +49,9 @@ namespace Ralrono
           uint dwMoveMethod      // starting point
           );
 
+        [DllImport("kernel32", SetLastError = true)]
+        public static extern bool SetFilePointer(IntPtr hFile, uint lDistanceToMove, ref uint lpDistanceToMoveHigh, uint dwMoveMethod);
+
         public event Action<bool> DeviceDetected;
 
         [DllImport("kernel32.dll", SetLastError = true)]
@@ -108,6 +111,8 @@ namespace Ralrono
 
                 if (ok)
                 {
+                    if (_isConnected)
+                        CloseHandle(_hDevice);
                     _hDevice = h;
                     if (!_isConnected)
                         DeviceDetected(true);
@@ -117,7 +122,10 @@ namespace Ralrono
                         return true;
                     }
                 }
+                CloseHandle(h);
             }
+            if (_isConnected)
+                CloseHandle(_hDevice);
             _isConnected = false;
             DeviceDetected(false);
             return false;
@@ -127,13 +135,15 @@ namespace Ralrono
         {
             if (_usbDeviceID == "")
                 return false;
+            if (_isConnected)
+                CloseHandle(_hDevice);
             _isConnected = false;
             foreach (DriveInfo di in DriveInfo.GetDrives())
             {
 
                 if (di.DriveType == DriveType.Removable)
                 {
-                    IntPtr h = Sector.CreateFile(di.Name,
+                    IntPtr h = Sector.CreateFile(@"\\.\" + di.Name.TrimEnd('\\'),
                         GENERIC_READ | GENERIC_WRITE,
                         FILE_SHARE_READ | FILE_SHARE_WRITE,
                         0,
@@ -169,7 +179,7 @@ namespace Ralrono
                         _isConnected = true;
                         return true;
                     }
-
+                    CloseHandle(h);
                 }
             }
             return false;
@@ -216,7 +226,8 @@ namespace Ralrono
         unsafe public bool ReadSectors(out byte[] outdata, uint startsectornumber, int numberofsectors)
         {
             outdata = new byte[numberofsectors * SECTOR_SIZE];
-            Sector.SetFilePointer(_hDevice, startsectornumber * 512, 0, 0);
+            uint high = startsectornumber >> 23;
+            Sector.SetFilePointer(_hDevice, startsectornumber * 512, ref high, 0);
 
             fixed (byte* ptr = &outdata[0])
             {
@@ -237,7 +248,8 @@ namespace Ralrono
         {
             if (data.Length != SECTOR_SIZE * numberofsectors)
                 return false;
-            Sector.SetFilePointer(_hDevice, startsectornumber * 512, 0, 0);
+            uint high = startsectornumber >> 23;
+            Sector.SetFilePointer(_hDevice, startsectornumber * 512, ref high, 0);
 
             fixed (byte* ptr = data)
             {
