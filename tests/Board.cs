@@ -26,7 +26,7 @@ namespace ProgMemory.Tests
             Directory.CreateDirectory(Dir);
             Directory.SetCurrentDirectory(Dir);
             foreach (var name in new[] { "FENBEVEL_DRIVE", "FENBEVEL_NO_3V3", "FENBEVEL_5576RT1", "FENBEVEL_PP5_STUCK", "FENBEVEL_EMPTY",
-                                         "FT232H_ABSENT", "FT232H_NO_3V3", "FT232H_SHORT_5V" })
+                                         "FT232H_ABSENT", "FT232H_BUSY", "FT232H_NO_3V3", "FT232H_SHORT_5V" })
                 Set(name, null);
             Set("FENBEVEL_DIR", Dir);
             Set("FT232H_DIR", Dir);

@@ -149,7 +149,12 @@ namespace ProgMemory.Tests
             var events = new List<string>();
             programmator.DeviceConnected += (s, e) => events.Add(e.Description);
             programmator.DeviceDisconnected += (s, e) => events.Add("disconnected");
+            Board.Set("FT232H_BUSY", "1");          // плату держит другая программа: MPSSE не настроен
             programmator.Open();
+            Assert.False(programmator.IsConnected);
+            Board.Set("FT232H_BUSY", null);         // следующая проверка настраивает её снова
+            programmator.Open();
+            Assert.True(programmator.IsConnected);
             Board.Set("FT232H_ABSENT", "1");
             programmator.Open();
             Assert.Equal(new[] { "JTAG/SPI programmator v01", "disconnected" }, events);
@@ -171,10 +176,8 @@ namespace ProgMemory.Tests
             File.Copy(Path.Combine(AppContext.BaseDirectory, "norrorio2306test.bin"), content);
             var vm = new programmatorTestVM();
             Assert.True(vm.Test1);
-            Board.Set("FT232H_NO_3V3", "1");
             vm.test2_OK.Execute(null);
             Assert.True(wait(() => vm.Test2 == true));
-            Board.Set("FT232H_NO_3V3", null);
             vm.test3_OK.Execute(null);
             Assert.True(wait(() => vm.Test3));
             Board.Set("FT232H_SHORT_5V", "1");
@@ -193,10 +196,10 @@ namespace ProgMemory.Tests
         {
             var device = new Ft232DeviceModel();
             device.CheckDeviceState();
-            Assert.False(await new test2_ucc_signals_check(device).RunToEnd());   // 3.3 В на месте
             Assert.False(await new test4_short_circuit(device).RunToEnd());       // нет замыкания
             await Assert.ThrowsAsync<InvalidOperationException>(() => new test5_verification(device, null).RunToEnd()); // чистая микросхема
             Board.Set("FT232H_NO_3V3", "1");
+            Assert.False(await new test2_ucc_signals_check(device).RunToEnd());   // ошибка по 3.3 В
             Assert.False(await new test3_ucc_check(device).RunToEnd());
         }
     }

@@ -156,15 +156,24 @@ namespace ProgMemory.Tests
             Assert.All(content[..(3 * PAGE)], b => Assert.Equal(0xFF, b));
             Assert.All(content[(3 * PAGE)..], b => Assert.Equal(0, b));
             Assert.False(t.IsRunning);
+
+            // с задержкой 255 проход один, и испытание кончается само
+            int pages = 0;
+            await t.erase_poff(255, n => { if (++pages > SECTORS_NUMBER * PAGES_PER_SECTOR) t.stop(); });
+            Assert.Equal(SECTORS_NUMBER * PAGES_PER_SECTOR, pages);
+            Assert.All(File.ReadAllBytes(chip), b => Assert.Equal(0xFF, b));
         }
 
         [Fact]
         public async Task Write_by_buff_poff_programs_buffers_down_from_the_top_until_stop()
         {
             var t = testIc();
-            await t.write_by_buff_poff(0, null, 0, false, n => { if (n == 2) t.stop(); else if (n > 2) throw new Exception("не остановлен"); });
+            var buff = new ushort[SIZE / 2];
+            for (int i = 0; i < buff.Length; i++) buff[i] = (ushort)(i * 5 + 0x1234);
+            await t.write_by_buff_poff(0, buff, 0, false, n => { if (n == 2) t.stop(); else if (n > 2) throw new Exception("не остановлен"); });
             var content = File.ReadAllBytes(chip);
-            Assert.All(content[(SIZE - 512)..], b => Assert.Equal(0, b));
+            for (int a = SIZE / 2 - 256; a < SIZE / 2; a++)
+                Assert.Equal(buff[a], content[2 * a] << 8 | content[2 * a + 1]);
             Assert.All(content[..(SIZE - 512)], b => Assert.Equal(0xFF, b));
             Assert.False(printer.Has(type.err, "не остановлен"));
             Assert.False(t.IsRunning);

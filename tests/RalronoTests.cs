@@ -251,6 +251,22 @@ namespace ProgMemory.Tests
         }
 
         [Fact]
+        public void PP5_driver_of_the_app_unprotects_and_erases_one_sector()
+        {
+            File.WriteAllBytes(Board.File("1636pp5.bin"), new byte[IC1636PP5.TOTAL_MEMORY_SIZE]);
+            var (prg, _, events) = pp5();
+            events.Clear();
+            var type = typeof(ProgMemory.SOLDAREN.Model.Hardware.Programmator5576RT1).Assembly.GetType("Fenbevel.IC1636PP5");
+            var ic = Activator.CreateInstance(type, prg);
+            type.GetEvent("MessageEvent").AddEventHandler(ic, new Action<MessageEventParams>(m => { lock (events) events.Add(m); }));
+            type.GetMethod("Erase").Invoke(ic, new[] { Enum.Parse(type.GetNestedType("MemoryArea"), "SECTOR1") });
+            Assert.Equal(MessageEventParams.Codes.IC_ERASE_DONE, wait(events, eraseEnds).Code);
+            var content = File.ReadAllBytes(Board.File("1636pp5.bin"));
+            Assert.All(content[..IC1636PP5.MEMORY_SECTOR_SIZE], b => Assert.Equal(0xFF, b));
+            Assert.All(content[IC1636PP5.MEMORY_SECTOR_SIZE..], b => Assert.Equal(0, b));
+        }
+
+        [Fact]
         public void PP5_status_register_allow_reset_and_reset()
         {
             var (prg, ic, events) = pp5();

@@ -5,6 +5,7 @@
 //   FT232H_DIR       folder of the flash content norrorio2306fi.bin (absent = erased, all FFh) and its registers
 //                    norrorio2306fi.reg (default: the current folder)
 //   FT232H_ABSENT    "1" = the board is unplugged
+//   FT232H_BUSY      "1" = another program holds the board open (OpenByIndex: FT_DEVICE_NOT_OPENED)
 //   FT232H_NO_3V3    "1" = the 3.3 V input is gone (ACBUS2 UCC_INP_ERR = 1)
 //   FT232H_SHORT_5V  "1" = the 5 V output is shorted (ACBUS5 UCC_OUT_ERR = 0)
 using System;
@@ -64,6 +65,7 @@ namespace FTD2XX_NET
 
         public FT_STATUS OpenByIndex(uint index)
         {
+            if (present && setting("FT232H_BUSY")) return FT_STATUS.FT_DEVICE_NOT_OPENED;
             opened = present && index == 0;
             return opened ? FT_STATUS.FT_OK : FT_STATUS.FT_DEVICE_NOT_FOUND;
         }

@@ -173,17 +173,17 @@ namespace Fenbevel
             {
                 case MemoryArea.ALL:
                     unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_WRITE_ENABLE));
-                    unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_UNPROTECT_SECTOR, 0x000001));
+                    unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_UNPROTECT_SECTOR, 0x000001u));
                     unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_WRITE_ENABLE));
-                    unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_UNPROTECT_SECTOR, 0x010001));
+                    unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_UNPROTECT_SECTOR, 0x010001u));
                     break;
                 case MemoryArea.SECTOR1:
                     unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_WRITE_ENABLE));
-                    unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_UNPROTECT_SECTOR, 0x000001));
+                    unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_UNPROTECT_SECTOR, 0x000001u));
                     break;
                 case MemoryArea.SECTOR2:
                     unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_WRITE_ENABLE));
-                    unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_UNPROTECT_SECTOR, 0x010001));
+                    unprotect_cmd_list.Add(Command.GetSerialized(Command.CMD_UNPROTECT_SECTOR, 0x010001u));
                     break;
             }
             foreach (byte[] b in unprotect_cmd_list)
@@ -496,12 +496,12 @@ namespace Fenbevel
                     SECTOR_NO_RANGE = 0x0100;
                     break;
                 case MemoryArea.SECTOR1:
-                    erase_cmd = Command.GetSerialized(Command.CMD_SECTOR_ERASE, 0x000001);
+                    erase_cmd = Command.GetSerialized(Command.CMD_SECTOR_ERASE, 0x000001u);
                     SECTOR_NO_PHYSICAL = 0x0800;
                     SECTOR_NO_RANGE = 0x0080;
                     break;
                 case MemoryArea.SECTOR2:
-                    erase_cmd = Command.GetSerialized(Command.CMD_SECTOR_ERASE, 0x010001);
+                    erase_cmd = Command.GetSerialized(Command.CMD_SECTOR_ERASE, 0x010001u);
                     SECTOR_NO_PHYSICAL = 0x0880;
                     SECTOR_NO_RANGE = 0x0080;
                     break;

@@ -23,14 +23,15 @@ namespace Common.MVVM.ViewModels
         private object lockObj = new object();
         public listLogVM()
         {
-            copyCommand = new MenuCommand(() => Clipboard.SetText(Selected.Text));
+            copyCommand = new MenuCommand(() => { if (Selected != null) Clipboard.SetText(Selected.Text); });
             copyAllCommand = new MenuCommand(() =>
             {
                 StringBuilder sb = new StringBuilder();
-                foreach (logItem item in Messages)
-                {
-                    sb.AppendLine(item.Text);
-                }
+                lock (lockObj)
+                    foreach (logItem item in Messages)
+                    {
+                        sb.AppendLine(item.Text);
+                    }
                 Clipboard.SetText(sb.ToString());
             }
             );
@@ -42,7 +43,7 @@ namespace Common.MVVM.ViewModels
 
         public void clear()
         {
-            Messages.Clear();
+            lock (lockObj) Messages.Clear();
         }
 
         public void print(string text, direction dir, type type)
@@ -67,7 +68,7 @@ namespace Common.MVVM.ViewModels
                     break;
             }
 
-            Messages.Add(new logItem(text, color));
+            lock (lockObj) Messages.Add(new logItem(text, color));
         }
     }
 }

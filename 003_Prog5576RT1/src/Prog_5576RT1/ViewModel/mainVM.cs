@@ -90,6 +90,7 @@ namespace ProgMemory.VELLARA.ViewModel
 
             readCmd = new ButtonClickCommand(async () =>
             {
+                if (_cts != null) return;
                 _log.infi("Чтение...");
                 _cts = new CancellationTokenSource();
                 try
@@ -116,6 +117,7 @@ namespace ProgMemory.VELLARA.ViewModel
 
             writeCmd = new ButtonClickCommand(async () =>
             {
+                if (_cts != null) return;
                 _log.infi("Программирование...");
                 _cts = new CancellationTokenSource();
                 try
@@ -142,6 +144,7 @@ namespace ProgMemory.VELLARA.ViewModel
 
             eraseCmd = new ButtonClickCommand(async () =>
             {
+                if (_cts != null) return;
                 _log.infi("Стирание...");
                 _cts = new CancellationTokenSource();
                 try
@@ -166,6 +169,7 @@ namespace ProgMemory.VELLARA.ViewModel
 
             verifyCmd = new ButtonClickCommand(async () =>
             {
+                if (_cts != null) return;
                 _log.infi("Верификация...");
                 _cts = new CancellationTokenSource();
                 try
@@ -194,6 +198,7 @@ namespace ProgMemory.VELLARA.ViewModel
 
             blankCheckCmd = new ButtonClickCommand(async () =>
             {
+                if (_cts != null) return;
                 _log.infi("Проверка на чистоту...");
                 _cts = new CancellationTokenSource();
                 try
@@ -231,6 +236,7 @@ namespace ProgMemory.VELLARA.ViewModel
                 ProtectDialogResult result = await tcs.Task;
                 if (result == null) return;
 
+                if (_cts != null) return;
                 _cts = new CancellationTokenSource();
                 try
                 {
@@ -270,6 +276,7 @@ namespace ProgMemory.VELLARA.ViewModel
                 WindowService.getInstance().ShowDialog(dlg);
 
                 bool enable = await tcs.Task;
+                if (_cts != null) return;
                 _cts = new CancellationTokenSource();
                 try
                 {
@@ -303,6 +310,7 @@ namespace ProgMemory.VELLARA.ViewModel
                 WindowService.getInstance().ShowDialog(dlg);
 
                 bool enable = await tcs.Task;
+                if (_cts != null) return;
                 _cts = new CancellationTokenSource();
                 try
                 {

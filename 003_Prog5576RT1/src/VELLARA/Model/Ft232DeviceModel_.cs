@@ -95,6 +95,7 @@ namespace ProgMemory.VELLARA.Model
                     _isConnected = true;
                     var info = ReadDeviceInfo();
                     InitializeMpsse();
+                    if (!_isMpsseReady) { _isConnected = false; return; }
                     DeviceConnected?.Invoke(this, info);
                 }
                 else if (!isPresent && _isConnected)

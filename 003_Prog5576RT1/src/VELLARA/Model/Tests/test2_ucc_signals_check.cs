@@ -26,6 +26,6 @@ public class test2_ucc_signals_check : BaseTest
             return false;
 
         // 3. z_ucc_inp (нет короткого замыкания напряжения на 3.3 В)
-        return isUccInpError;
+        return !isUccInpError;
     }
 }

@@ -73,7 +73,7 @@ namespace ProgMemory.ELLEZA.ViewModel
                     }
                     if (IsBuffer)
                     {
-                        await ic.write_by_buff_poff(StartAddress, null, Offset, NeedErase, (uint cntr) => { Counter = (int)cntr; });
+                        await ic.write_by_buff_poff(StartAddress, new UInt16[0x400000], Offset, NeedErase, (uint cntr) => { Counter = (int)cntr; });
 
                     }
                 }

@@ -77,7 +77,7 @@ namespace ProgMemory.ELLEZA.Model.IC.testing
             {
                 await Task.Run(async () =>
                 {
-                    for (d = delay; d <= 255; d++)
+                    for (d = delay; ; d++)
                     {
                         log.infi($"Delay={d}");
 
@@ -115,7 +115,7 @@ namespace ProgMemory.ELLEZA.Model.IC.testing
                                     saveError("erase", d, pagenumber, error.ToString());
                                     log.infi("Чтение дампа");
                                     var dmp = readAll();
-                                    saveDump("erase", 0, delay, pagenumber, dmp);
+                                    saveDump("erase", 0, d, pagenumber, dmp);
                                 }
 
                                 erasePage_pof((MemoryArea)s, j, d);
@@ -123,6 +123,7 @@ namespace ProgMemory.ELLEZA.Model.IC.testing
                                 action?.Invoke(pagenumber);
                             }
                         }
+                        if (d == 255) { break; }
                     }
 
                     log.infi("done");
@@ -454,7 +455,8 @@ namespace ProgMemory.ELLEZA.Model.IC.testing
                             }
                         }
 
-                        var data = new byte[PAGES_PER_SECTOR];
+                        var data = new byte[128 * 2];
+                        for (int k = 0; k < 128; k++) { data[2 * k] = (byte)(buff[address + k] >> 8); data[2 * k + 1] = (byte)buff[address + k]; }
                         if (!unprotectSector(getAreaByAddress(address))) { throw new Exception("1"); }
                         if (!writeEnable()) { throw new Exception("2"); }
                         if (!(programmator.sendSPI_BUF_POF(address, data, delay))) { throw new Exception("3"); }

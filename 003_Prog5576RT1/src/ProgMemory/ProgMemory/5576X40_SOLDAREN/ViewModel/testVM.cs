@@ -67,6 +67,7 @@ namespace ProgMemory.SOLDAREN.ViewModel
 
             close = new ButtonClickCommand(() =>
             {
+                cts?.Cancel();
                 try
                 {
                     programmator.Power_OFF();
@@ -92,13 +93,14 @@ namespace ProgMemory.SOLDAREN.ViewModel
                 {
                     loop1text = "Остановить цикл 1";
                     cts = new CancellationTokenSource();
+                    var token = cts.Token;
                     Task.Run(() =>
                     {
                         try
                         {
                             while (true)
                             {
-                                cts.Token.ThrowIfCancellationRequested();
+                                token.ThrowIfCancellationRequested();
                                 programmator.Power_ON();
                                 programmator.ReadMemory(0x18000);
                             }
@@ -128,13 +130,14 @@ namespace ProgMemory.SOLDAREN.ViewModel
                 {
                     loop2text = "Остановить цикл 2";
                     cts = new CancellationTokenSource();
+                    var token = cts.Token;
                     Task.Run(() =>
                     {
                         try
                         {
                             while (true)
                             {
-                                cts.Token.ThrowIfCancellationRequested();
+                                token.ThrowIfCancellationRequested();
                                 programmator.Power_ON();
                                 programmator.ReadTest(0);
 
@@ -165,13 +168,14 @@ namespace ProgMemory.SOLDAREN.ViewModel
                 {
                     loop3text = "Остановить цикл 3";
                     cts = new CancellationTokenSource();
+                    var token = cts.Token;
                     Task.Run(() =>
                     {
                         try
                         {
                             while (true)
                             {
-                                cts.Token.ThrowIfCancellationRequested();
+                                token.ThrowIfCancellationRequested();
                                 programmator.Power_ON();
                                 programmator.ReadTestString(0);
 

@@ -50,7 +50,7 @@ namespace ProgMemory.WindowEngine
 
         public void ShowWindow(BaseVM viewModel)
         {
-            var window = Application.Current.Windows.OfType<Window>().FirstOrDefault(x => x.Content?.GetType() == viewModel.GetType());
+            var window = Application.Current.Windows.OfType<Window>().FirstOrDefault(x => x.DataContext?.GetType() == viewModel.GetType());
 
             if (window == null)
             {
@@ -108,6 +108,7 @@ namespace ProgMemory.WindowEngine
                 }
                 window.DataContext = viewModel;
                 viewModel.onClose = WindowService_onClose;
+                window.Closing += Window_Closing;
 
                 windowList.Add(window);
                 window.Top = 0;
@@ -144,7 +145,6 @@ namespace ProgMemory.WindowEngine
             {
                 window.Activate();
             }
-            window.Closing += Window_Closing;
         }
         
         public void ShowDialog(BaseVM vm)
