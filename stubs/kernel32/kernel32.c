@@ -6,7 +6,7 @@
  * it is written from what the drivers in 001_Ralrono and 003_Prog5576RT1 send and read.
  *
  * The board sits on \\.\PHYSICALDRIVE<FENBEVEL_DRIVE> (default 1); \\.\PHYSICALDRIVE0 is otherwise the
- * machine's own disk (it opens, and reads zeros); every other drive does not open. GetProcessHandleCount
+ * machine's own disk (it opens, and carries no board ID); every other drive does not open. GetProcessHandleCount
  * counts the handles CreateFile has opened and CloseHandle has not closed.
  * Sector 7 (byte 0xE00) carries commands and replies, sectors from 0x800 are the memory window.
  * Byte 0x23 of a command names the driver's dialect, and so the chip that answers:
@@ -340,7 +340,6 @@ void *CreateFile(const char *name, unsigned access, unsigned share, unsigned sa,
 
 int SetFilePointer(void *h, unsigned low, unsigned *high, unsigned method)
 {
-    if (h == DISK) return 1;
     if (!is_board(h)) return 0;
     pos = ((unsigned long)(high ? *high : 0) << 32) | low;
     return 1;
@@ -348,9 +347,8 @@ int SetFilePointer(void *h, unsigned low, unsigned *high, unsigned method)
 
 int ReadFile(void *h, void *buf, int n, int *done, int ov)
 {
-    unsigned char *b = buf;
-    if (h == DISK && n > 0) { memset(b, 0, n); if (done) *done = n; return 1; }
     if (!is_board(h) || n <= 0) return 0;
+    unsigned char *b = buf;
     if (pos == CMD_POS) {
         memcpy(reply, ID, sizeof ID - 1);  /* the board's ID string answers detection */
         reply[0x31] = (unsigned char)((reply[0x31] & ~0x01) | (supply_ok() ? 0x01 : 0));
