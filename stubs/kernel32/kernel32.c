@@ -3,7 +3,7 @@
  * together with the Fenbevel USB programmator board that the project reaches through them.
  * Neither Windows nor the board is on this machine; this library lets the project's own
  * Sector classes run unchanged. It is not the real kernel32 and not the board's firmware:
- * it is written from what the drivers in 001_Ralrono and 003_Prog5576RT1 send and read.
+ * it is written from what the drivers in Ralrono and ProgMemory send and read.
  *
  * The board sits on \\.\PHYSICALDRIVE<FENBEVEL_DRIVE> (default 1); \\.\PHYSICALDRIVE0 is otherwise the
  * machine's own disk (it opens, and carries no board ID); every other drive does not open. GetProcessHandleCount
