@@ -25,7 +25,7 @@ namespace ProgMemory.Tests
         {
             var vm = new testVM();                       // плата уже подключена: экран открывает её сам
             Assert.True(vm.Test1);
-            vm.test4_OK.Execute(null);                   // _3_3v_prgled_test_
+            vm.test4_OK.Execute(null);                   // _3_3v_prgled_test
             Assert.True(wait(() => vm.Test4));
 
             File.Copy("test_pp4.bin", Board.File("1636rr4.bin"));   // эталон, который пишет rr4_verify_test

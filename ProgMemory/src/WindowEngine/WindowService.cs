@@ -62,7 +62,7 @@ namespace ProgMemory.WindowEngine
                     mvm = (IHexEditorVM)viewModel;
                     ((mainVM)viewModel).onUpdatePosition += WindowService_onUpdatePosition;
                     ((mainVM)viewModel).onDataRequest += WindowService_onDataRequest;
-                    ((mainVM)viewModel).onBitessChanges += WindowService_onBitessChanges;
+                    ((mainVM)viewModel).onBitnessChanges += WindowService_onBitnessChanges;
                 }
                 else if (viewModel is SOLDAREN.ViewModel.testVM)
                 {
@@ -77,7 +77,7 @@ namespace ProgMemory.WindowEngine
                     mvm = (VELLARA.ViewModel.mainVM)viewModel;
                     ((VELLARA.ViewModel.mainVM)viewModel).onUpdatePosition += WindowService_onUpdatePosition;
                     ((VELLARA.ViewModel.mainVM)viewModel).onDataRequest += WindowService_onDataRequest;
-                    ((VELLARA.ViewModel.mainVM)viewModel).onBitessChanges += WindowService_onBitessChanges;
+                    ((VELLARA.ViewModel.mainVM)viewModel).onBitnessChanges += WindowService_onBitnessChanges;
                 }
                 else if (viewModel is VELLARA.ViewModel.programmatorTestVM)
                 {
@@ -92,7 +92,7 @@ namespace ProgMemory.WindowEngine
                     mvm = (ELLEZA.ViewModel.mainVM)viewModel;
                     ((ELLEZA.ViewModel.mainVM)viewModel).onUpdatePosition += WindowService_onUpdatePosition;
                     ((ELLEZA.ViewModel.mainVM)viewModel).onDataRequest += WindowService_onDataRequest;
-                    ((ELLEZA.ViewModel.mainVM)viewModel).onBitessChanges += WindowService_onBitessChanges;
+                    ((ELLEZA.ViewModel.mainVM)viewModel).onBitnessChanges += WindowService_onBitnessChanges;
                 }
                 else if (viewModel is ELLEZA.ViewModel.icTestVM)
                 {
@@ -198,7 +198,7 @@ namespace ProgMemory.WindowEngine
             wnd.update(obj);
         }
 
-        private void WindowService_onBitessChanges(int b)
+        private void WindowService_onBitnessChanges(int b)
         {
             wnd.bitness(b);
         }

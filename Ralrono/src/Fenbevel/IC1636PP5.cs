@@ -218,7 +218,7 @@ namespace Fenbevel
         private volatile bool isRunningFlag = false;
 
         public const int TOTAL_MEMORY_SIZE = 131072;
-        public const int MEMORY_SECTOR_SIZE = 131072 >> 1;
+        public const int MEMORY_SECTOR_SIZE = TOTAL_MEMORY_SIZE >> 1;
 
         public IC1636PP5(Programmator1636PP5 prg)
         {
@@ -414,21 +414,21 @@ namespace Fenbevel
             if (!unprotectSector(area)) { writeError(); return; }
             if (!programmator.OpenAccessToMemory()) { writeError(); return; }
 
-            int memoryStart = 0x800;
-            int numberOfSectorsToWrite = 0x100;
+            int memoryStart = Programmator1636PP5.SECTOR1_512byte_ADDR;
+            int numberOfSectorsToWrite = Programmator1636PP5.TOTAL_NUMBER_OF_512byte_SECTORS;
             switch (area)
             {
                 case MemoryArea.ALL:
-                    memoryStart = 0x800;
-                    numberOfSectorsToWrite = 0x100;
+                    memoryStart = Programmator1636PP5.SECTOR1_512byte_ADDR;
+                    numberOfSectorsToWrite = Programmator1636PP5.TOTAL_NUMBER_OF_512byte_SECTORS;
                     break;
                 case MemoryArea.SECTOR1:
-                    memoryStart = 0x800;
-                    numberOfSectorsToWrite = 0x80;
+                    memoryStart = Programmator1636PP5.SECTOR1_512byte_ADDR;
+                    numberOfSectorsToWrite = Programmator1636PP5.NUMBER_512byte_SECTORS_IN_SECTOR1_2;
                     break;
                 case MemoryArea.SECTOR2:
-                    memoryStart = 0x880;
-                    numberOfSectorsToWrite = 0x80;
+                    memoryStart = Programmator1636PP5.SECTOR2_512byte_ADDR;
+                    numberOfSectorsToWrite = Programmator1636PP5.NUMBER_512byte_SECTORS_IN_SECTOR1_2;
                     break;
             }
 
@@ -530,24 +530,24 @@ namespace Fenbevel
             byte[] cmd_read_statusreg = Command.GetSerialized(Command.CMD_READ_STATUS_REGISTER, 0x02);
             byte[] cmd_erase = null;
 
-            int memoryStart = 0x800;
-            int numberOfSectorsToRead = 0x100;
+            int memoryStart = Programmator1636PP5.SECTOR1_512byte_ADDR;
+            int numberOfSectorsToRead = Programmator1636PP5.TOTAL_NUMBER_OF_512byte_SECTORS;
             switch (area)
             {
                 case MemoryArea.ALL:
                     cmd_erase = Command.GetSerialized(Command.CMD_CHIP_ERASE);
-                    memoryStart = 0x800;
-                    numberOfSectorsToRead = 256;
+                    memoryStart = Programmator1636PP5.SECTOR1_512byte_ADDR;
+                    numberOfSectorsToRead = Programmator1636PP5.TOTAL_NUMBER_OF_512byte_SECTORS;
                     break;
                 case MemoryArea.SECTOR1:
                     cmd_erase = Command.GetSerialized(Command.CMD_SECTOR_ERASE, 0x00001u);
-                    memoryStart = 0x800;
-                    numberOfSectorsToRead = 128;
+                    memoryStart = Programmator1636PP5.SECTOR1_512byte_ADDR;
+                    numberOfSectorsToRead = Programmator1636PP5.NUMBER_512byte_SECTORS_IN_SECTOR1_2;
                     break;
                 case MemoryArea.SECTOR2:
                     cmd_erase = Command.GetSerialized(Command.CMD_SECTOR_ERASE, 0x10001u);
-                    memoryStart = 0x880;
-                    numberOfSectorsToRead = 128;
+                    memoryStart = Programmator1636PP5.SECTOR2_512byte_ADDR;
+                    numberOfSectorsToRead = Programmator1636PP5.NUMBER_512byte_SECTORS_IN_SECTOR1_2;
                     break;
                 default:
                     cmd_erase = Command.GetSerialized(Command.CMD_CHIP_ERASE);
@@ -594,7 +594,7 @@ namespace Fenbevel
 
                 try
                 {
-                    for (int j = 0; j < numberOfSectorsToRead * 512; j++)
+                    for (int j = 0; j < numberOfSectorsToRead * Programmator1636PP5.SECTOR_SIZE; j++)
                     {
                         if (rcvBytes[j] != 0xFF)
                         {
@@ -639,21 +639,21 @@ namespace Fenbevel
             if (!checkICid()) return false;
             if (!unprotectSector(area)) return false;
 
-            int memoryStart = 0x800;
-            int numberOfSectorsToRead = 0x100;
+            int memoryStart = Programmator1636PP5.SECTOR1_512byte_ADDR;
+            int numberOfSectorsToRead = Programmator1636PP5.TOTAL_NUMBER_OF_512byte_SECTORS;
             switch (area)
             {
                 case MemoryArea.ALL:
-                    memoryStart = 0x800;
-                    numberOfSectorsToRead = 0x100;
+                    memoryStart = Programmator1636PP5.SECTOR1_512byte_ADDR;
+                    numberOfSectorsToRead = Programmator1636PP5.TOTAL_NUMBER_OF_512byte_SECTORS;
                     break;
                 case MemoryArea.SECTOR1:
-                    memoryStart = 0x800;
-                    numberOfSectorsToRead = 0x80;
+                    memoryStart = Programmator1636PP5.SECTOR1_512byte_ADDR;
+                    numberOfSectorsToRead = Programmator1636PP5.NUMBER_512byte_SECTORS_IN_SECTOR1_2;
                     break;
                 case MemoryArea.SECTOR2:
-                    memoryStart = 0x880;
-                    numberOfSectorsToRead = 0x80;
+                    memoryStart = Programmator1636PP5.SECTOR2_512byte_ADDR;
+                    numberOfSectorsToRead = Programmator1636PP5.NUMBER_512byte_SECTORS_IN_SECTOR1_2;
                     break;
             }
 

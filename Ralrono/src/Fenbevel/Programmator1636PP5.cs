@@ -84,7 +84,7 @@ namespace Fenbevel
             txBuf[0x22] = command;//команда
             txBuf[0x23] = 0x02;
             txBuf[0x28] = 0x00;
-            txBuf[0x29] = (byte)MAX_WRITE_TIMEOUT;//максимальное время исполнения команды
+            txBuf[0x29] = MAX_WRITE_TIMEOUT;//максимальное время исполнения команды
             txBuf[0x2B] = 0x00;
         }
 
@@ -203,7 +203,7 @@ namespace Fenbevel
         }
 
         //поиск устройства 190PP5
-        protected bool detectPogrammator()
+        protected bool detectProgrammator()
         {
             ISpp52Programmator = false;
             if (sendCommand(Commands.CMD_PP52_IC_DETECT))
@@ -244,7 +244,7 @@ namespace Fenbevel
         {
             if (detected)
             {
-                detectPogrammator();
+                detectProgrammator();
             }
             else
             {
@@ -258,7 +258,7 @@ namespace Fenbevel
 
         public void Detect()
         {
-            sector.DetectDeivceHandle();
+            sector.DetectDeviceHandle();
         }
 
         //включить питание без снятия защиты
@@ -305,7 +305,7 @@ namespace Fenbevel
         {
             if (!ISpp52Programmator) return false;
             setCommand(Commands.CMD_SET_MEMORY_ACCESS);
-            txBuf[0x29] = (byte)(MAX_WRITE_TIMEOUT);
+            txBuf[0x29] = MAX_WRITE_TIMEOUT;
             if (!sector.WriteSector(txBuf))
             {
                 makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.SECTOR_WRITE_ERROR));
@@ -365,7 +365,7 @@ namespace Fenbevel
             if (txdata.Length > 14)
                 throw new ArgumentOutOfRangeException("txdata", "Неверное количество байт в SPI посылке!");
             setCommand(Commands.CMD_SPI_TRANSACTION);
-            txBuf[0x26] = (byte)(txdata.Length);
+            txBuf[0x26] = (byte)txdata.Length;
             txBuf[0x2B] = pause;
             for (int j = 0; j < txdata.Length; j++)
                 txBuf[0x32 + j] = txdata[j];

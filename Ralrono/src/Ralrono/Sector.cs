@@ -78,7 +78,7 @@ namespace Ralrono
             return _rdBuff;
         }
 
-        unsafe public bool DetectDeivceHandle()
+        unsafe public bool DetectDeviceHandle()
         {
             String name = @"\\.\PHYSICALDRIVE";
             for (byte n = 0; n <= 5; n++)
@@ -227,17 +227,17 @@ namespace Ralrono
         {
             outdata = new byte[numberofsectors * SECTOR_SIZE];
             uint high = startsectornumber >> 23;
-            Sector.SetFilePointer(_hDevice, startsectornumber * 512, ref high, 0);
+            Sector.SetFilePointer(_hDevice, startsectornumber * SECTOR_SIZE, ref high, 0);
 
             fixed (byte* ptr = &outdata[0])
             {
-                int ReadedBytes = 0;
-                if (!Sector.ReadFile(_hDevice, ptr, outdata.Length, &ReadedBytes, 0))
+                int bytesRead = 0;
+                if (!Sector.ReadFile(_hDevice, ptr, outdata.Length, &bytesRead, 0))
                 {
                     return false;
                 }
 
-                if (ReadedBytes != outdata.Length)
+                if (bytesRead != outdata.Length)
                 {
                     return false;
                 }
@@ -249,7 +249,7 @@ namespace Ralrono
             if (data.Length != SECTOR_SIZE * numberofsectors)
                 return false;
             uint high = startsectornumber >> 23;
-            Sector.SetFilePointer(_hDevice, startsectornumber * 512, ref high, 0);
+            Sector.SetFilePointer(_hDevice, startsectornumber * SECTOR_SIZE, ref high, 0);
 
             fixed (byte* ptr = data)
             {

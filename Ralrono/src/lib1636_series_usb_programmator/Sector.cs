@@ -161,17 +161,17 @@ namespace lib1636_series_usb_programmator
         {
             outdata = new byte[numberofsectors * SECTOR_SIZE];
             uint high = startsectornumber >> 23;
-            Sector.SetFilePointer(hDevice, startsectornumber * 512, ref high, 0);
+            Sector.SetFilePointer(hDevice, startsectornumber * SECTOR_SIZE, ref high, 0);
 
             fixed (byte* ptr = &outdata[0])
             {
-                int ReadedBytes = 0;
-                if (!Sector.ReadFile(hDevice, ptr, outdata.Length, &ReadedBytes, 0))
+                int bytesRead = 0;
+                if (!Sector.ReadFile(hDevice, ptr, outdata.Length, &bytesRead, 0))
                 {
                     return false;
                 }
 
-                if (ReadedBytes != outdata.Length)
+                if (bytesRead != outdata.Length)
                 {
                     return false;
                 }
@@ -184,7 +184,7 @@ namespace lib1636_series_usb_programmator
                 return false;
 
             uint high = startsectornumber >> 23;
-            Sector.SetFilePointer(hDevice, startsectornumber * 512, ref high, 0);
+            Sector.SetFilePointer(hDevice, startsectornumber * SECTOR_SIZE, ref high, 0);
 
             fixed (byte* ptr = data)
             {

@@ -10,9 +10,9 @@ namespace lib1636_series_usb_programmator
             txBuf[32] = (byte)cmdCounter;
             txBuf[33] = (byte)(cmdCounter >> 8);
             txBuf[34] = (byte)cmd;
-            txBuf[35] = (byte)0x01;
-            txBuf[40] = (byte)0;
-            txBuf[41] = (byte)0;
+            txBuf[35] = 0x01;
+            txBuf[40] = 0;
+            txBuf[41] = 0;
             txBuf[43] = 0x34;
         }
     }

@@ -73,7 +73,7 @@ namespace lib1636_series_usb_programmator
                     onError?.Invoke(this, Errors.usb_fail);
                     ok = false;
                 }
-                byte reply = (byte)rxBuf[49];
+                byte reply = rxBuf[49];
                 if ((reply & 128) != 0)
                 {
                     onError?.Invoke(this, Errors.last_cmd);
@@ -137,7 +137,7 @@ namespace lib1636_series_usb_programmator
         }
         public byte[] ReadN512BytesFromBlock(int pointer, int n)
         {
-            byte[] data = new byte[512 * n];
+            byte[] data = new byte[sector.Size * n];
             uint physsector = (uint)(2048 + pointer);
             if (!sector.ReadSectors(out data, physsector, n))
             {

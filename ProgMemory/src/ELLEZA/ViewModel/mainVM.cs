@@ -113,7 +113,7 @@ namespace ProgMemory.ELLEZA.ViewModel
                 int a = 0, b = 0;
                 getDataLengthMultAndOffs(selectedBitness, ref a, ref b);
 
-                int pp = ic.getPoiterToStartAddress(Area, Page) * a;
+                int pp = ic.getPointerToStartAddress(Area, Page) * a;
                 this.hex.Selection = pp;
                 updatePageAddress();
 
@@ -174,7 +174,7 @@ namespace ProgMemory.ELLEZA.ViewModel
             set
             {
                 selbtns = value;
-                this.onBitessChanges?.Invoke(selbtns);
+                this.onBitnessChanges?.Invoke(selbtns);
                 if (!((selbtns_mem == 2 && value == 3) || (selbtns_mem == 3 && value == 2)))
                 {
                     initScreenData(selbtns);
@@ -218,7 +218,7 @@ namespace ProgMemory.ELLEZA.ViewModel
                 int a = 0, b = 0;
                 getDataLengthMultAndOffs(selectedBitness, ref a, ref b);
 
-                int pp = ic.getPoiterToStartAddress(Area, Page) * a;
+                int pp = ic.getPointerToStartAddress(Area, Page) * a;
                 this.hex.Selection = pp;
                 updateSectorAddress();
                 updatePageAddress();
@@ -405,7 +405,7 @@ namespace ProgMemory.ELLEZA.ViewModel
         }
         private void updateSectorAddress()
         {
-            int p = ic.getPoiterToStartAddress(Area, Page);
+            int p = ic.getPointerToStartAddress(Area, Page);
             int d = getAddrDiv(selectedBitness);
             if (selectedSector > 0)
             {
@@ -420,7 +420,7 @@ namespace ProgMemory.ELLEZA.ViewModel
         }
         private void updatePageAddress()
         {
-            int p = ic.getPoiterToStartAddress(Area, Page);
+            int p = ic.getPointerToStartAddress(Area, Page);
             int d = getAddrDiv(selectedBitness);
             if (selectedPage>0)
             {
@@ -475,7 +475,7 @@ namespace ProgMemory.ELLEZA.ViewModel
         }
         private void goTo(Model.IC._1636RR6.MemoryArea a, int p, int b)
         {
-            int p1 = ic.getPoiterToStartAddress(a, p);
+            int p1 = ic.getPointerToStartAddress(a, p);
             int m=0, o=0;
 
             getDataLengthMultAndOffs(b, ref m, ref o);
@@ -626,7 +626,7 @@ namespace ProgMemory.ELLEZA.ViewModel
                 throw new Exception("Неправильный размер данных");
             }
 
-            int p1 = ic.getPoiterToStartAddress(a, p)*mult;
+            int p1 = ic.getPointerToStartAddress(a, p)*mult;
 
             switch (b)
             {
@@ -706,6 +706,6 @@ namespace ProgMemory.ELLEZA.ViewModel
         }
         public event Action onDataRequest;
 
-        public event Action<int> onBitessChanges;
+        public event Action<int> onBitnessChanges;
     }
 }

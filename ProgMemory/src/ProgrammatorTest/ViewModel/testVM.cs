@@ -255,7 +255,7 @@ namespace ProgMemory.ProgrammatorTest.ViewModel
             programmator = new lib1636_series_usb_programmator._1636RR4Programmator();
 
 
-            t5 = new ProgrammatorTest.Model.Tests._3_3v_prgled_test_(programmator);
+            t5 = new ProgrammatorTest.Model.Tests._3_3v_prgled_test(programmator);
             t6 = new ProgrammatorTest.Model.Tests._3_3v_lost_test(programmator);
             t7 = new ProgrammatorTest.Model.Tests._3_3v_nosafe_test(programmator);
             t10 = new ProgrammatorTest.Model.Tests.rr4_verify_test(programmator);

@@ -481,6 +481,6 @@ namespace ProgMemory.SOLDAREN.ViewModel
             log.info($"Загружено {l} кбайт");
         }
 
-        public event Action<int> onBitessChanges;
+        public event Action<int> onBitnessChanges;
     }
 }

@@ -72,7 +72,7 @@ namespace ProgMemory.VELLARA.ViewModel
             hex.onFileLoaded += Hex_onFileLoaded;
             hex.onFileSave += Hex_onSave;
             logvm = new listLogVM();
-            _log = Logger.getInstance((ILogPrinter)logvm);
+            _log = Logger.getInstance(logvm);
             _log.showDbg = needDbg;
 
             programmator = new ProgrammatorNORRORIO2306();
@@ -339,7 +339,7 @@ namespace ProgMemory.VELLARA.ViewModel
 
         public event Action<int> onUpdatePosition;
         public event Action onDataRequest;
-        public event Action<int> onBitessChanges;
+        public event Action<int> onBitnessChanges;
 
         public void notifyOk(string message)
         {
@@ -364,7 +364,7 @@ namespace ProgMemory.VELLARA.ViewModel
 
         private void initScreenData()
         {
-            var data = new byte[8 * 1024 * 1024]; 
+            var data = new byte[_NORRORIO2306FI.MEMORY_SIZE_BYTES];
             for (int i = 0; i < data.Length; i++)
                 data[i] = 0xFF;
             hex.Stream = new MemoryStream(data);
@@ -381,7 +381,7 @@ namespace ProgMemory.VELLARA.ViewModel
         {
             onDataRequest?.Invoke();
             byte[] data = hex.Stream.ToArray();
-            ((IFileSaver)new DialogFileSaver()).Save(data);
+            new DialogFileSaver().Save(data);
         }
 
         private void Hex_onFileLoaded(byte[] file, int l, string s)
@@ -391,13 +391,11 @@ namespace ProgMemory.VELLARA.ViewModel
             _log?.info($"Загружено {l} кбайт");
         }
 
-        private const int TALDETRA_MEMORY_SIZE = 8 * 1024 * 1024;
-
         private static byte[] NormalizeToMemorySize(byte[] data)
         {
-            if (data != null && data.Length == TALDETRA_MEMORY_SIZE)
+            if (data != null && data.Length == _NORRORIO2306FI.MEMORY_SIZE_BYTES)
                 return data;
-            byte[] normalized = new byte[TALDETRA_MEMORY_SIZE];
+            byte[] normalized = new byte[_NORRORIO2306FI.MEMORY_SIZE_BYTES];
             for (int i = 0; i < normalized.Length; i++)
                 normalized[i] = 0xFF;
             if (data != null)

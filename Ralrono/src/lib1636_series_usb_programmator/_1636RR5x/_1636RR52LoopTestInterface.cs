@@ -2,7 +2,6 @@ using Fenbevel;
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
-using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 
 namespace lib1636_series_usb_programmator._1636RR5x
@@ -40,7 +39,7 @@ namespace lib1636_series_usb_programmator._1636RR5x
         {
             if (detected)
             {
-                IsConnected = detectPogrammator();
+                IsConnected = detectProgrammator();
             }
             else
             {
@@ -142,7 +141,7 @@ namespace lib1636_series_usb_programmator._1636RR5x
         {
             if (!WriteMemory(data, 0x840, 2))
             {
-                throw new NeedResetException($"Не удалось записать данные в накопитель (адрес {"0x800"}).");
+                throw new NeedResetException("Не удалось записать данные в накопитель (адрес 0x800).");
             }
         }
 

@@ -12,6 +12,6 @@ namespace ProgMemory.Common.MVVM.ViewModels
 
         event Action<int> onUpdatePosition;
         event Action onDataRequest;
-        event Action<int> onBitessChanges;
+        event Action<int> onBitnessChanges;
     }
 }

@@ -15,7 +15,7 @@ namespace ProgMemory.ELLEZA.Model.IC
         Task erase(MemoryArea area, int page, IProgress<object> progress);
         Task<bool> verify(MemoryArea area, int page, byte[] data, IProgress<object> progress, bool needlog);
         int getMemorySize();
-        int getPoiterToStartAddress(MemoryArea area, int page);
+        int getPointerToStartAddress(MemoryArea area, int page);
         void stop();
     }
 }

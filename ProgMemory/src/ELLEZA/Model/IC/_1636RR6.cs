@@ -425,7 +425,7 @@ namespace ProgMemory.ELLEZA.Model.IC
             return true;
         }
 
-        public int getPoiterToStartAddress(MemoryArea area, int page)
+        public int getPointerToStartAddress(MemoryArea area, int page)
         {
             int sectorAddress = 0;
             if (area == MemoryArea.ALL)
@@ -522,22 +522,22 @@ namespace ProgMemory.ELLEZA.Model.IC
                         throw new WriteException();
                     if (area == MemoryArea.ALL)
                     {
-                        byte[] rd_erracheck = readAll(progress);
-                        if (!checkErased(rd_erracheck))
+                        byte[] rd_erasecheck = readAll(progress);
+                        if (!checkErased(rd_erasecheck))
                             throw new WriteException("Микросхема не была стерта");
                         writeAll(data, progress);
                     }
                     else if (area != MemoryArea.ALL && page == PAGES_PER_SECTOR) // SECTOR
                     {
-                        byte[] rd_erracheck = readSector(area, progress);
-                        if (!checkErased(rd_erracheck))
+                        byte[] rd_erasecheck = readSector(area, progress);
+                        if (!checkErased(rd_erasecheck))
                             throw new WriteException("Выбранный сектор не был стерт");
                         writeSector(data, area, progress);
                     }
                     else if (area != MemoryArea.ALL && page < PAGES_PER_SECTOR) // PAGE
                     {
-                        byte[] rd_erracheck = readPage(area, page, progress);
-                        if (!checkErased(rd_erracheck))
+                        byte[] rd_erasecheck = readPage(area, page, progress);
+                        if (!checkErased(rd_erasecheck))
                             throw new WriteException("Выбранная страница не была стерта");
                         writePage(data, area, page, progress);
                     }

@@ -1,8 +1,8 @@
 namespace ProgMemory.ProgrammatorTest.Model.Tests
 {
-    class _3_3v_prgled_test_ : BaseTest
+    class _3_3v_prgled_test : BaseTest
     {
-        public _3_3v_prgled_test_( lib1636_series_usb_programmator.I1636RRxProgrammator programmator):base(programmator) { }
+        public _3_3v_prgled_test( lib1636_series_usb_programmator.I1636RRxProgrammator programmator):base(programmator) { }
 
         public override bool testBody()
         {

@@ -272,7 +272,7 @@ namespace ProgMemory.VELLARA.Model.IC
                         if (errors > 0)
                             throw new InvalidOperationException(
                                 $"Верификация не пройдена. Обнаружено ошибок: {errors}" +
-                                (errors > 10 ? $" (показаны первые {10})" : "") + $":\n{sb}");
+                                (errors > 10 ? " (показаны первые 10)" : "") + $":\n{sb}");
 
                         return true;
                     }
@@ -346,7 +346,7 @@ namespace ProgMemory.VELLARA.Model.IC
                         if (errors > 0)
                             throw new InvalidOperationException(
                                 $"Проверка на чистоту не пройдена. Обнаружено ошибок: {errors}" +
-                                (errors > 10 ? $" (показаны первые {10})" : "") + $":\n{sb}");
+                                (errors > 10 ? " (показаны первые 10)" : "") + $":\n{sb}");
 
                         return true;
                     }
