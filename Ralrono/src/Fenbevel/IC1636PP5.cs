@@ -687,7 +687,7 @@ namespace Fenbevel
             if (read(area, ref data))
             {
                 if (!isRunningFlag) { breakAction(); return; }
-                if (!programmator.Power_OFF()) { writeError(); return; }
+                if (!programmator.Power_OFF()) { readError(); return; }
                 isRunningFlag = false;
                 makeMessageEvent(new MessageEventParams(MessageEventParams.Codes.IC_READING_DONE, data));
                 SendDebugMessage(new DebugMessageParam(this.ToString(), "readICMemory=OK"));
@@ -776,6 +776,7 @@ namespace Fenbevel
         public void Write(MemoryArea area, byte[] data)
         {
             if (isRunningFlag) return;
+            isRunningFlag = true;
             new Thread(() => writeICMemory(area, data)) { IsBackground = true }.Start();
         }
 
@@ -786,6 +787,7 @@ namespace Fenbevel
         public void Erase(MemoryArea area)
         {
             if (isRunningFlag) return;
+            isRunningFlag = true;
             new Thread(() => eraseICMemory(area)) { IsBackground = true }.Start();
         }
 
@@ -795,6 +797,7 @@ namespace Fenbevel
         public void Read(MemoryArea area)
         {
             if (isRunningFlag) return;
+            isRunningFlag = true;
             new Thread(() => readICMemory(area)) { IsBackground = true }.Start();
         }
 
@@ -806,6 +809,7 @@ namespace Fenbevel
         public void Verify(MemoryArea area, byte[] sampledata)
         {
             if (isRunningFlag) return;
+            isRunningFlag = true;
             new Thread(() => verifyICMemory(area, sampledata)) { IsBackground = true }.Start();
         }
 
@@ -854,8 +858,9 @@ namespace Fenbevel
             if (tmp)
             {
                 byte[] cmd_allow_reset = Command.GetSerialized(Command.CMD_WRITE_STATUS_REGISTER, (byte)0x40);
-                programmator.sendSPI(cmd_allow_reset, 0, ref rx);
+                tmp = programmator.sendSPI(cmd_allow_reset, 0, ref rx);
             }
+            if (!tmp) throw new Exception("allowResetException");
         }
 
         /// <summary>

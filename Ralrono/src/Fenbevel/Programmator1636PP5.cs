@@ -352,7 +352,10 @@ namespace Fenbevel
         public bool CloseAccessToMemory()
         {
             if (sendNoCommand())
+            {
+                ISWindowOpened = false;
                 return true;
+            }
             return false;
         }
 
