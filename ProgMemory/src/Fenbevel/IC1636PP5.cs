@@ -667,7 +667,7 @@ namespace Fenbevel
                 }
                 if (!programmator.Power_OFF())
                 {
-                    writeError();
+                    readError();
                     return;
                 }
                 isRunningFlag = false;
@@ -765,6 +765,7 @@ namespace Fenbevel
         {
             if (isRunningFlag)
                 return;
+            isRunningFlag = true;
             new System.Threading.Thread
             (new System.Threading.ThreadStart
             ( () =>
@@ -778,6 +779,7 @@ namespace Fenbevel
         {
             if (isRunningFlag)
                 return;
+            isRunningFlag = true;
             new System.Threading.Thread
             (new System.Threading.ThreadStart
             (() =>
@@ -791,6 +793,7 @@ namespace Fenbevel
         {
             if (isRunningFlag)
                 return;
+            isRunningFlag = true;
             new System.Threading.Thread
             (new System.Threading.ThreadStart
             (() =>
@@ -805,6 +808,7 @@ namespace Fenbevel
         {
             if (isRunningFlag)
                 return;
+            isRunningFlag = true;
             new System.Threading.Thread
             (new System.Threading.ThreadStart
             (() =>

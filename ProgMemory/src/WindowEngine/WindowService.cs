@@ -109,6 +109,7 @@ namespace ProgMemory.WindowEngine
                 window.DataContext = viewModel;
                 viewModel.onClose = WindowService_onClose;
                 window.Closing += Window_Closing;
+                window.Closed += (s, e) => windowList.Remove((Window)s);
 
                 windowList.Add(window);
                 window.Top = 0;
@@ -208,7 +209,7 @@ namespace ProgMemory.WindowEngine
             var window = getWin(vm);
             if (window.Equals(windowList[0]))
             {
-                foreach (var w in windowList)
+                foreach (var w in windowList.ToList())
                 {
                     w.Close(); // временное решение
                 }

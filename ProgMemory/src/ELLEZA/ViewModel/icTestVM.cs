@@ -77,7 +77,7 @@ namespace ProgMemory.ELLEZA.ViewModel
 
                     }
                 }
-                catch (Exception) { }
+                catch (Exception e) { log.err(e.Message); }
             });
 
 

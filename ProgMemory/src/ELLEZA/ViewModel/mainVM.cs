@@ -277,6 +277,7 @@ namespace ProgMemory.ELLEZA.ViewModel
                 catch (Exception e)
                 {
                     WindowService.getInstance().ShowDialog(new msgVM("Ошибка!", e.Message));
+                    return;
                 }
 
                 if (data.Length != 0)
@@ -298,6 +299,7 @@ namespace ProgMemory.ELLEZA.ViewModel
                 catch (Exception e)
                 {
                     WindowService.getInstance().ShowDialog(new msgVM("Ошибка!", e.Message));
+                    return;
                 }
                 WindowService.getInstance().ShowDialog(new msgVM("Сообщение", "Программирование завершено"));
 
@@ -372,6 +374,7 @@ namespace ProgMemory.ELLEZA.ViewModel
                 catch (Exception e)
                 {
                     WindowService.getInstance().ShowDialog(new msgVM("Ошибка!", e.Message));
+                    return;
                 }
                 WindowService.getInstance().ShowDialog(new msgVM("Сообщение", "Стирание завершено"));
             });

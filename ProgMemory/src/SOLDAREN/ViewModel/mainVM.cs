@@ -97,6 +97,8 @@ namespace ProgMemory.SOLDAREN.ViewModel
                 }
 
                 initScreenData((int)ic.MemorySize);
+                initICNumber((int)ic.MemorySize);
+                ICNumber = 0;
 
                 notify("MemorySizeIndex");
             }

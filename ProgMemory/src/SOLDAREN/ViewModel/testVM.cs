@@ -89,6 +89,7 @@ namespace ProgMemory.SOLDAREN.ViewModel
             loop1 = new ButtonClickCommand(() =>
             {
                 cts?.Cancel();
+                isloop2 = isloop3 = false;
                 if (!isloop1)
                 {
                     loop1text = "Остановить цикл 1";
@@ -114,6 +115,7 @@ namespace ProgMemory.SOLDAREN.ViewModel
                         {
                             MessageBox.Show($"Ошибка ({ex.Message})", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                             loop1text = "Запустить цикл 1";
+                            isloop1 = false;
                         }
                     });
                 }
@@ -126,6 +128,7 @@ namespace ProgMemory.SOLDAREN.ViewModel
             loop2 = new ButtonClickCommand(() =>
             {
                 cts?.Cancel();
+                isloop1 = isloop3 = false;
                 if (!isloop2)
                 {
                     loop2text = "Остановить цикл 2";
@@ -152,6 +155,7 @@ namespace ProgMemory.SOLDAREN.ViewModel
                         {
                             MessageBox.Show($"Ошибка ({ex.Message})", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                             loop2text = "Запустить цикл 2";
+                            isloop2 = false;
                         }
                     });
                 }
@@ -164,6 +168,7 @@ namespace ProgMemory.SOLDAREN.ViewModel
             loop3 = new ButtonClickCommand(() =>
             {
                 cts?.Cancel();
+                isloop1 = isloop2 = false;
                 if (!isloop3)
                 {
                     loop3text = "Остановить цикл 3";
@@ -190,6 +195,7 @@ namespace ProgMemory.SOLDAREN.ViewModel
                         {
                             MessageBox.Show($"Ошибка ({ex.Message})", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                             loop3text = "Запустить цикл 3";
+                            isloop3 = false;
                         }
                     });
                 }

@@ -112,9 +112,9 @@ namespace ProgMemory.VELLARA.Model
         private DeviceConnectedEventArgs ReadDeviceInfo()
         {
             var infoArgs = new DeviceConnectedEventArgs();
+            var probe = new FTDI();
             try
             {
-                var probe = new FTDI();
                 uint listCount = 0;
 
                 if (probe.GetNumberOfDevices(ref listCount) == FT_STATUS.FT_OK && listCount > 0)
@@ -145,9 +145,9 @@ namespace ProgMemory.VELLARA.Model
                         Console.WriteLine($"Ошибка чтения EEPROM. Статус: {st}");
                     }
                 }
-                probe.Close();
             }
             catch { /* не удалось прочитать данные */ }
+            finally { probe.Close(); }
             return infoArgs;
         }
 

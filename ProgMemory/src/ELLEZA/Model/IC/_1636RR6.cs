@@ -287,7 +287,7 @@ namespace ProgMemory.ELLEZA.Model.IC
             for (int i = 0; i < SECTORS_NUMBER; i++)
             {
                 if (!unprotectSector((MemoryArea)(byte)i))
-                    throw new ReadException();
+                    throw new WriteException();
                 for (int j = 0; j < blocks_per_sector; j++)
                 {
                     // Если была поступила команда отмены
@@ -348,7 +348,7 @@ namespace ProgMemory.ELLEZA.Model.IC
             if (progress != null)
                 progress.Report(0f);
             if (!programmator.OpenAccessToMemory(block_number))
-                throw new ReadException();
+                throw new WriteException();
             byte[] data = new byte[MEMORY_PAGE_SIZE];
             Array.Copy(all_data, (byte)area * MEMORY_SECTOR_SIZE + page * MEMORY_PAGE_SIZE, data, 0, data.Length);
             int page_number = (page % pages_per_block) * MEMORY_PAGE_SIZE / 512; // total 4 word_programs 0...3

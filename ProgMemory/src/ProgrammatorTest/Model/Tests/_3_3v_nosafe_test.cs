@@ -8,6 +8,8 @@ namespace ProgMemory.ProgrammatorTest.Model.Tests
 
         public override bool testBody()
         {
+            noUccFlag = false;
+            programmator.onError -= Programmator_onError;
             programmator.onError += Programmator_onError;
             return ( !programmator.TogglePower(true, true) && noUccFlag );
         }

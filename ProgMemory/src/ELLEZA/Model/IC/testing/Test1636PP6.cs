@@ -44,8 +44,8 @@ namespace ProgMemory.ELLEZA.Model.IC.testing
 
         public async Task erase_poff(byte delay, Action<uint> action)
         {
-            dateTimeDelay = $"{DateTime.Now.ToString("MMddyyyy HHmmss")} d{delay}";
             if (IsRunning) { throw new IsRunningException(); }
+            dateTimeDelay = $"{DateTime.Now.ToString("MMddyyyy HHmmss")} d{delay}";
             log.infi($"erase_poff delay={delay}");
 
             if (!programmator.Power_ON()) { throw new EraseException(); }
@@ -373,12 +373,8 @@ namespace ProgMemory.ELLEZA.Model.IC.testing
             }
 
             var name = Path.Combine(path, $"message.txt");
-            if (File.Exists(name))
-            {
-                File.Delete(name);
-            }
 
-            File.WriteAllText(name, message);
+            File.AppendAllText(name, message + Environment.NewLine);
         }
 
         private void saveError(string testname, byte delay, uint pagenumber, string error)
